@@ -6,6 +6,19 @@
  * be built early with Warm. Small MonoBehaviours attached to spawned objects do the per-frame
  * work: FollowFlash tracks the mouth or a bone, LightFade dims a light, and WindShockFx plays the
  * shock burst each time its prefab is spawned.
+ *
+ * The static Fx class holds the helpers these effects and the rest of the mod share. Fx.Prepare
+ * makes every effect prefab once (its own Hit and CastFlash, and those of MadaraFx, WindFx and
+ * SusanooFx) and collects them in Effects; Emit and Local spawn them. Its particle, quad,
+ * material and texture builders and Cam serve every effect in the mod.
+ *
+ * Builds three character effects: a kama prop, a pair of red eye billboards, and one-shot
+ * afterimages. The kama's mesh, texture and material are generated in code once and shared by
+ * every instance. The eye billboards appear only while a timed flash runs. KamaProp.Show places
+ * the prop at the left hand on each call and keeps it visible briefly after on turns false.
+ * EyeGlow.Flash only stores timing, which LateUpdate turns into fading quads. Afterimage.Spawn
+ * bakes the current pose into a new object whose AfterimageFade drifts it, fades it and finally
+ * destroys it.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +30,12 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using R2API;
+using BepInEx;
+using BepInEx.Logging;
+using RoR2.Skills;
+using UnityEngine.Events;
+// UnityEngine.Object, not System.Object, is meant wherever a bare Object is named.
+using Object = UnityEngine.Object;
 
 namespace MadaraMod
 {
@@ -474,6 +493,465 @@ namespace MadaraMod
             float t = Mathf.Clamp01(Age / 0.45f);
             ring.transform.localScale = Vector3.one * Mathf.Lerp(0.6f, 2.1f, Mathf.Sqrt(t)) * data.scale;
             m.SetColor("_TintColor", new Color(0.9f, 0.95f, 1f, Mathf.Clamp01(t / 0.08f) * (1f - t) * (1f - t) * 0.16f));
+        }
+    }
+
+    /// <summary>
+    /// The helpers every effect in the mod shares: the registered effect prefabs and their
+    /// spawning, particle systems, quads, the materials and textures built in code, and the game
+    /// camera. Shared textures and materials are built on first use and kept.
+    /// </summary>
+    public static class Fx
+    {
+        /// <summary>
+        /// Every effect prefab the mod makes; Plugin's content provider registers them as the
+        /// pack's effect defs, so they must all be made before content loading.
+        /// </summary>
+        public static readonly List<EffectDef> Effects = new List<EffectDef>();
+        /// <summary>
+        /// The melee impact puff (SmokeFx) and the short flash tinted by the effect colour; both
+        /// stay null until Prepare has run.
+        /// </summary>
+        public static GameObject Hit, CastFlash;
+        private static Texture2D soft, ring, cloud;
+        private static Material glow, smokeMat, dustMat;
+        private static Mesh quad;
+
+        /// <summary>
+        /// Makes every effect prefab once: those of MadaraFx, WindFx and SusanooFx, which nothing
+        /// else prepares, and the two of its own.
+        /// </summary>
+        public static void Prepare()
+        {
+            MadaraFx.Prepare(); WindFx.Prepare(); SusanooFx.Prepare();
+            Hit = Make("MadaraHit", g => g.AddComponent<SmokeFx>());
+            CastFlash = Make("MadaraCastFlash", g => g.AddComponent<CastFlashFx>());
+        }
+
+        /// <summary>
+        /// The recipe of MadaraFx.MakeFx: an unpooled effect template that neither scales nor
+        /// parents, cloned into a prefab through PrefabAPI and registered in Effects.
+        /// </summary>
+        private static GameObject Make(string name, Action<GameObject> build)
+        {
+            var go = new GameObject(name);
+            var ec = go.AddComponent<EffectComponent>(); ec.applyScale = false; ec.parentToReferencedTransform = false;
+            go.AddComponent<VFXAttributes>().DoNotPool = true;
+            build(go);
+            var prefab = PrefabAPI.InstantiateClone(go, name, false);
+            UnityEngine.Object.DestroyImmediate(go);
+            Effects.Add(new EffectDef(prefab));
+            return prefab;
+        }
+
+        /// <summary>
+        /// Spawns a registered effect for every peer. start is the effect's second point (most
+        /// read their direction from it); genericFloat and color go to the effects that read them.
+        /// </summary>
+        public static void Emit(GameObject prefab, Vector3 origin, float scale, Vector3 start, float genericFloat = 0f, Color? color = null)
+        {
+            if (prefab) EffectManager.SpawnEffect(prefab, Data(origin, scale, start, genericFloat, color), true);
+        }
+
+        /// <summary>As Emit, but on this machine only, for visuals that every peer already plays itself.</summary>
+        public static void Local(GameObject prefab, Vector3 origin, float scale, Vector3 start, float genericFloat = 0f, Color? color = null)
+        {
+            if (prefab) EffectManager.SpawnEffect(prefab, Data(origin, scale, start, genericFloat, color), false);
+        }
+
+        private static EffectData Data(Vector3 origin, float scale, Vector3 start, float genericFloat, Color? color)
+        {
+            var d = new EffectData { origin = origin, scale = scale, start = start, genericFloat = genericFloat };
+            if (color.HasValue) d.color = color.Value;
+            return d;
+        }
+
+        /// <summary>
+        /// A child particle system for scripted bursts: it simulates in world space, emits nothing
+        /// by itself (callers Emit), and its particles grow a little and fade out over their life.
+        /// By position the three floats are start size, start lifetime and start speed.
+        /// </summary>
+        public static ParticleSystem Particles(Transform parent, Material mat, Color color, float sizeA, float sizeB, float life, int maxParticles)
+        {
+            var go = new GameObject("MadaraParticles");
+            go.transform.SetParent(parent, false);
+            var ps = go.AddComponent<ParticleSystem>();
+            var main = ps.main;
+            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            main.startColor = color; main.startSize = sizeA; main.startLifetime = sizeB; main.startSpeed = life;
+            main.maxParticles = maxParticles;
+            var em = ps.emission; em.enabled = false;
+            var sz = ps.sizeOverLifetime; sz.enabled = true;
+            sz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.6f, 1f, 1.2f));
+            SoftFade(ps, 0f);
+            // The engine adds the renderer along with the system; it is added here only where it
+            // did not.
+            var r = go.GetComponent<ParticleSystemRenderer>();
+            if (!r) r = go.AddComponent<ParticleSystemRenderer>();
+            r.sharedMaterial = mat;
+            return ps;
+        }
+
+        /// <summary>
+        /// Alpha over each particle's life rises over its first fade fraction (at once for 0) and
+        /// falls to zero at its end, so bursts neither pop in nor vanish.
+        /// </summary>
+        public static ParticleSystem SoftFade(ParticleSystem ps, float fade)
+        {
+            var g = new Gradient();
+            g.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
+                new[] { new GradientAlphaKey(fade > 0f ? 0f : 1f, 0f), new GradientAlphaKey(1f, Mathf.Max(0.01f, fade)), new GradientAlphaKey(0f, 1f) });
+            var col = ps.colorOverLifetime; col.enabled = true; col.color = g;
+            return ps;
+        }
+
+        /// <summary>A new additive material per call, so each caller can set its own _TintColor.</summary>
+        public static Material Additive(Texture tex) => Mat(true, tex);
+        /// <summary>A new alpha-blended material per call, with its own _TintColor.</summary>
+        public static Material AlphaTex(Texture tex) => Mat(false, tex);
+        /// <summary>A new untextured blend material for meshes; callers set texture, culling and queue.</summary>
+        public static Material Transparent(bool additive) => Mat(additive, null);
+
+        private static Material Mat(bool additive, Texture tex)
+        {
+            var m = new Material(Shader.Find(additive ? "Legacy Shaders/Particles/Additive" : "Legacy Shaders/Particles/Alpha Blended") ?? Shader.Find("Sprites/Default"));
+            m.mainTexture = tex;
+            return m;
+        }
+
+        /// <summary>Shared soft glow, on the Soft spot.</summary>
+        public static Material Glow { get { if (!glow) glow = Additive(Soft); return glow; } }
+        /// <summary>Shared billowing smoke, on the Cloud puff.</summary>
+        public static Material SmokeMat { get { if (!smokeMat) smokeMat = AlphaTex(Cloud); return smokeMat; } }
+        /// <summary>Shared fine dust, on the Soft spot, harder-edged than the smoke.</summary>
+        public static Material DustMat { get { if (!dustMat) dustMat = AlphaTex(Soft); return dustMat; } }
+
+        /// <summary>Round soft spot: full at the centre, falling off squared to zero at the rim.</summary>
+        public static Texture2D Soft
+        {
+            get { if (!soft) soft = Tex("MadaraSoft", 64, (u, v) => { float s = Mathf.Clamp01(1f - R(u, v)); return s * s; }); return soft; }
+        }
+        /// <summary>Thin ring: a band peaking at 0.82 of the radius and cut to zero at the rim.</summary>
+        public static Texture2D Ring
+        {
+            get { if (!ring) ring = Tex("MadaraRing", 128, (u, v) => Mathf.Exp(-Mathf.Pow((R(u, v) - 0.82f) / 0.08f, 2f)) * Mathf.Clamp01((1f - R(u, v)) / 0.05f)); return ring; }
+        }
+        /// <summary>
+        /// Cloud puff: a disc eaten into by two octaves of Perlin noise, so its edge is ragged. The
+        /// centre (noise about 0.5) gives 1.5 - 0.35, clamped to 1; toward the rim the noise decides
+        /// what is left.
+        /// </summary>
+        public static Texture2D Cloud
+        {
+            get
+            {
+                if (!cloud) cloud = Tex("MadaraCloud", 64, (u, v) =>
+                {
+                    float nz = Mathf.PerlinNoise(u * 3f + 7.3f, v * 3f + 1.9f) * 0.6f + Mathf.PerlinNoise(u * 7f + 3.1f, v * 7f + 5.7f) * 0.4f;
+                    float a = Mathf.Clamp01((1f - R(u, v)) * 1.5f - (1f - nz) * 0.7f);
+                    return a * a;
+                });
+                return cloud;
+            }
+        }
+
+        private static float R(float u, float v) => Mathf.Sqrt(u * u + v * v);
+
+        /// <summary>
+        /// Fills an n by n white texture's alpha from u and v, each running -1 to 1 across it, the
+        /// way MadaraFx.StreakMat fills its streak.
+        /// </summary>
+        private static Texture2D Tex(string name, int n, Func<float, float, float> alpha)
+        {
+            var t = new Texture2D(n, n, TextureFormat.RGBA32, true) { name = name, wrapMode = TextureWrapMode.Clamp };
+            var px = new Color[n * n];
+            for (int y = 0; y < n; y++)
+                for (int x = 0; x < n; x++)
+                    px[y * n + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha(x / (n - 1f) * 2f - 1f, y / (n - 1f) * 2f - 1f)));
+            t.SetPixels(px); t.Apply(true);
+            return t;
+        }
+
+        /// <summary>
+        /// A 1 by 1 quad facing -z (the way a camera-aligned quad faces its camera), on one shared
+        /// mesh, without shadows. parent and mat may be null.
+        /// </summary>
+        public static GameObject Quad(Transform parent, Material mat, string name)
+        {
+            if (!quad)
+            {
+                quad = new Mesh
+                {
+                    name = "MadaraQuad",
+                    vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) },
+                    uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) },
+                    triangles = new[] { 0, 2, 1, 2, 3, 1 }
+                };
+                quad.RecalculateNormals(); quad.RecalculateBounds();
+            }
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.AddComponent<MeshFilter>().sharedMesh = quad;
+            var r = go.AddComponent<MeshRenderer>();
+            r.sharedMaterial = mat;
+            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            return go;
+        }
+
+        /// <summary>
+        /// The game camera: the scene camera of the rig a local player views through, else of any
+        /// rig; null outside a run or before a rig has its camera.
+        /// </summary>
+        public static Camera Cam()
+        {
+            Camera any = null;
+            foreach (var rig in CameraRigController.readOnlyInstancesList)
+            {
+                if (!rig || !rig.sceneCam) continue;
+                if (rig.localUserViewer != null) return rig.sceneCam;
+                if (!any) any = rig.sceneCam;
+            }
+            return any;
+        }
+
+        /// <summary>
+        /// Throws count chunks up and out from within radius of at; they spin, fall under gravity
+        /// and are gone by the end of life. Without a material they are dust-coloured.
+        /// </summary>
+        public static void Debris(Vector3 at, float radius, int count, float speed, float size, float life, Material mat = null)
+        {
+            var go = new GameObject("MadaraDebris"); go.transform.position = at;
+            var ps = Particles(go.transform, mat ? mat : DustMat, new Color(0.38f, 0.34f, 0.3f, 1f), size, life, speed, count);
+            var main = ps.main; main.gravityModifier = 2.5f;
+            main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
+            var sz = ps.sizeOverLifetime; sz.enabled = false;
+            for (int i = 0; i < count; i++)
+            {
+                Vector2 c = UnityEngine.Random.insideUnitCircle;
+                Vector3 d = new Vector3(c.x, 0f, c.y);
+                // Mostly upward (45 to 63 degrees above the ground), outward from the centre.
+                ps.Emit(new ParticleSystem.EmitParams
+                {
+                    position = at + d * radius + Vector3.up * 0.3f,
+                    velocity = (d.normalized + Vector3.up * UnityEngine.Random.Range(1f, 2f)).normalized * speed * UnityEngine.Random.Range(0.6f, 1f),
+                    startSize = size * UnityEngine.Random.Range(0.4f, 1f),
+                    startLifetime = life * UnityEngine.Random.Range(0.7f, 1f)
+                }, 1);
+            }
+            UnityEngine.Object.Destroy(go, life + 0.2f);
+        }
+    }
+
+    /// <summary>The kama held in Madara's left hand: a small procedural mesh textured
+    /// from a four-texel palette (handle, pommel, blade, tip).</summary>
+    public sealed class KamaProp : MonoBehaviour
+    {
+        private MeshRenderer mr;
+        private float shown;
+        private static Mesh mesh;
+        private static Material mat;
+
+        private void Awake()
+        {
+            // The static mesh and material are built on first use and shared; the renderer stays
+            // hidden until Show enables it.
+            gameObject.AddComponent<MeshFilter>().sharedMesh = KamaMesh();
+            mr = gameObject.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = Mat();
+            mr.enabled = false;
+        }
+        private static Material Mat()
+        {
+            if (mat) return mat;
+            mat = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
+            mat.color = Color.white;
+            mat.mainTexture = KamaTex();
+            if (mat.HasProperty("_SpecularStrength")) mat.SetFloat("_SpecularStrength", 0.35f);
+            // Culling is switched off (0) when the shader has the property, so the thin blade shows
+            // from both sides.
+            if (mat.HasProperty("_Cull")) mat.SetInt("_Cull", 0);
+            return mat;
+        }
+        private static Texture2D KamaTex()
+        {
+            // Point filtering and clamping keep each texel a solid band, so the sampled colours never
+            // blend.
+            var t = new Texture2D(4, 1, TextureFormat.RGBA32, false)
+            { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+            t.SetPixels(new[]
+            {
+                new Color(0.22f, 0.13f, 0.08f), // handle
+                new Color(0.08f, 0.07f, 0.09f), // pommel
+                new Color(0.45f, 0.47f, 0.5f),  // blade
+                new Color(0.85f, 0.87f, 0.9f),  // tip
+            });
+            t.Apply();
+            return t;
+        }
+        /// <summary>
+        /// Appends a bar from a to b, w wide and d deep. The width axis is perpendicular to the bar and
+        /// to world forward, falling back to world right when the bar runs along forward. Each face
+        /// gets its own four vertices so recalculated normals stay flat. Every vertex samples the
+        /// centre of texel u: u = 2 gives 2.5 / 4 = 0.625, the blade colour.
+        /// </summary>
+        private static void Box(System.Collections.Generic.List<Vector3> v, System.Collections.Generic.List<Vector2> uv,
+            System.Collections.Generic.List<int> tri, Vector3 a, Vector3 b, float w, float d, float u)
+        {
+            var f = (b - a).normalized;
+            var right = Vector3.Cross(f, Vector3.forward).normalized * w * 0.5f;
+            if (right.sqrMagnitude < 1e-6f) right = Vector3.right * w * 0.5f;
+            var up = Vector3.Cross(right.normalized, f).normalized * d * 0.5f;
+            var p = new[] { a - right - up, a + right - up, a + right + up, a - right + up,
+                b - right - up, b + right - up, b + right + up, b - right + up };
+            int[][] faces = { new[]{0,1,5,4}, new[]{1,2,6,5}, new[]{2,3,7,6}, new[]{3,0,4,7}, new[]{4,5,6,7}, new[]{3,2,1,0} };
+            foreach (var q in faces)
+            {
+                int s = v.Count;
+                foreach (var i in q) { v.Add(p[i]); uv.Add(new Vector2((u + 0.5f) / 4f, 0.5f)); }
+                tri.AddRange(new[] { s, s + 1, s + 2, s, s + 2, s + 3 });
+            }
+        }
+        /// <summary>Handle and pommel boxes, then a curved blade of eight tapering
+        /// segments sweeping out from the top of the handle.</summary>
+        private static Mesh KamaMesh()
+        {
+            if (mesh) return mesh;
+            var v = new System.Collections.Generic.List<Vector3>(); var uv = new System.Collections.Generic.List<Vector2>(); var tr = new System.Collections.Generic.List<int>();
+            Box(v, uv, tr, new Vector3(0f, -0.18f, 0), new Vector3(0f, 0.45f, 0), 0.045f, 0.045f, 0f);        // handle
+            Box(v, uv, tr, new Vector3(0f, -0.12f, 0), new Vector3(0f, 0.1f, 0), 0.055f, 0.055f, 1f);          // pommel
+            var prev = new Vector3(0f, 0.43f, 0f);
+            for (int i = 1; i <= 8; i++)
+            {
+                float t = i / 8f;
+                // The angle sweeps from 10° to 120°. At i = 8 the point sits about (0.28, -0.25) from
+                // the handle top, so the blade arcs outward and down. Its width tapers from 0.07 to
+                // 0.02, and the last two segments use the tip colour.
+                float ang = Mathf.Lerp(10f, 120f, t) * Mathf.Deg2Rad;
+                var next = new Vector3(0f, 0.43f, 0f) + new Vector3(Mathf.Sin(ang) * 0.32f,
+                    (Mathf.Cos(ang) - Mathf.Cos(10f * Mathf.Deg2Rad)) * 0.18f + 0.02f, 0f);
+                Box(v, uv, tr, prev, next, Mathf.Lerp(0.07f, 0.02f, t), 0.012f, i < 7 ? 2 : 3);
+                prev = next;
+            }
+            mesh = new Mesh { name = "MadaraKama" };
+            mesh.SetVertices(v);
+            mesh.SetUVs(0, uv);
+            mesh.SetTriangles(tr, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+        /// <summary>Shows the kama in the left hand while on, and briefly after.</summary>
+        public void Show(CharVisual v, bool on)
+        {
+            if (!mr) return;
+            // Calls with on refresh the timestamp, so the kama stays up for 0.05 s after on turns
+            // false.
+            if (on) shown = Time.time;
+            bool show = on || Time.time - shown < 0.05f;
+            mr.enabled = show;
+            if (!show) return;
+            var hand = v.Bone("l hand");
+            if (!hand) { mr.enabled = false; return; }
+            Vector3 holdForward = v.Presentation.forward;
+            // The prop sits 0.05 along the hand's local right and faces the body's forward, with up
+            // taken from forearm to hand. The -90° turn about X then reorients the mesh's upright
+            // handle within that frame.
+            transform.position = hand.position + hand.TransformDirection(Vector3.right) * 0.05f;
+            transform.rotation = Quaternion.LookRotation(holdForward, hand.position - v.Bone("l forearm").position)
+                * Quaternion.Euler(-90f, 0f, 0f);
+        }
+    }
+
+    /// <summary>Red eye glow: a pair of additive billboards at the eye bones,
+    /// flashed on demand.</summary>
+    public sealed class EyeGlow : MonoBehaviour
+    {
+        public CharVisual visual;
+        public static Color Red = new Color(1f, 0.12f, 0.08f);
+        private GameObject[] q; private Material m; private float until; private float start; private float strength;
+
+        public void Flash(float seconds, float power = 1f) { until = Time.time + seconds; start = Time.time; strength = power; }
+        private void LateUpdate()
+        {
+            if (!visual || visual.Dying)
+            {
+                if (q != null) foreach (var g in q) if (g) g.SetActive(false);
+                return;
+            }
+            float left = until - Time.time;
+            if (left <= 0f)
+            {
+                if (q != null) foreach (var g in q) if (g && g.activeSelf) g.SetActive(false);
+                return;
+            }
+            // The quads and their shared material are created on the first visible frame; between
+            // flashes they are hidden, not destroyed.
+            if (q == null)
+            {
+                m = Fx.Additive(Fx.Soft);
+                q = new GameObject[2];
+                for (int i = 0; i < 2; i++) q[i] = Fx.Quad(null, m, "MadaraEyeGlow");
+            }
+            var cam = Fx.Cam();
+            float age = Time.time - start;
+            // Fades in over 0.06 s and out over the last 0.2 s: Flash(0.5) gives a = 0.5 at age 0.03
+            // and again with 0.1 s left.
+            float a = Mathf.Clamp01(age / 0.06f) * Mathf.Clamp01(left / 0.2f);
+            for (int i = 0; i < 2; i++)
+            {
+                var t = visual.Bone(i == 0 ? "eye_l" : "eye_r");
+                var g = q[i];
+                if (!t) { g.SetActive(false); continue; }
+                g.SetActive(true);
+                g.transform.position = t.position + visual.Presentation.forward * 0.03f;
+                if (cam) g.transform.rotation = cam.transform.rotation;
+                // Size is 0.16 + 0.1·strength, pulsing ±25 % at 30 rad/s.
+                g.transform.localScale = Vector3.one * (0.16f + 0.1f * strength) * (1f + 0.25f * Mathf.Sin(age * 30f));
+            }
+            // One tint call sets both quads; strength above 1 enlarges them but cannot raise alpha
+            // beyond a.
+            m.SetColor("_TintColor", new Color(Red.r, Red.g, Red.b, a * Mathf.Clamp01(strength)));
+        }
+        private void OnDestroy()
+        {
+            if (q != null) foreach (var g in q) if (g) Object.Destroy(g);
+        }
+    }
+
+    /// <summary>Afterimage: bake the skinned meshes into additive ghosts that drift
+    /// and fade out.</summary>
+    public static class Afterimage
+    {
+        private static Material mat;
+        public static GameObject Spawn(CharVisual v, float life, Color tint, Vector3 drift)
+        {
+            // The root stays at the world origin while each part copies its renderer's world pose, so
+            // drifting the root moves them all together.
+            if (!v || !v.Rig) return null;
+            if (!mat) mat = Fx.AlphaTex(Fx.Soft);
+            var root = new GameObject("MadaraAfterimage");
+            var fade = root.AddComponent<AfterimageFade>();
+            fade.life = life; fade.tint = tint; fade.drift = drift;
+            foreach (var sk in v.Rig.GetComponentsInChildren<SkinnedMeshRenderer>())
+            {
+                if (!sk.enabled || !sk.gameObject.activeInHierarchy) continue;
+                var m = new Mesh();
+                sk.BakeMesh(m);
+                var go = new GameObject("ghost");
+                go.transform.SetParent(root.transform, false);
+                go.transform.position = sk.transform.position;
+                go.transform.rotation = sk.transform.rotation;
+                go.transform.localScale = Vector3.one;
+                go.AddComponent<MeshFilter>().sharedMesh = m;
+                var r = go.AddComponent<MeshRenderer>();
+                // Each part gets a fresh baked mesh and material, registered with the fade, which
+                // destroys them along with the root.
+                var rm = Fx.Additive(sk.sharedMaterial ? sk.sharedMaterial.mainTexture : null);
+                r.sharedMaterial = rm;
+                r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                fade.Add(m, rm);
+            }
+            return root;
         }
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Lets the special skill run only while the controller reports Human form; a body without
+ * Lets the special skill run only while the controller reports Normal form; a body without
  * MadaraController is not restricted. Both checks also require the base SkillDef conditions.
  */
 using EntityStates;
@@ -15,12 +15,12 @@ namespace MadaraMod
         public override bool CanExecute(GenericSkill s)
         {
             var c = s && s.characterBody ? s.characterBody.GetComponent<MadaraController>() : null;
-            return (!c || c.CurrentForm == MadaraController.Form.Human) && base.CanExecute(s);
+            return (!c || c.CurrentForm == MadaraController.Form.Normal) && base.CanExecute(s);
         }
         public override bool IsReady(GenericSkill s)
         {
             var c = s && s.characterBody ? s.characterBody.GetComponent<MadaraController>() : null;
-            return (!c || c.CurrentForm == MadaraController.Form.Human) && base.IsReady(s);
+            return (!c || c.CurrentForm == MadaraController.Form.Normal) && base.IsReady(s);
         }
     }
 }
