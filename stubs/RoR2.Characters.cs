@@ -248,7 +248,7 @@ namespace RoR2
             Vector3 move = velocity * dt + rootMotion;
             rootMotion = Vector3.zero;
 
-            // A world wall stops the part of the move that would go into it.
+            // A world wall ahead stops the part of the move that would go into it,
             Vector3 core = body ? body.corePosition : transform.position;
             float r = body ? body.radius : 0.5f;
             Vector3 across = new Vector3(move.x, 0f, move.z);
@@ -260,6 +260,17 @@ namespace RoR2
                 velocity -= n * Mathf.Min(0f, Vector3.Dot(velocity, n));
             }
             transform.position += move;
+            // and a wall the body still overlaps pushes it back out sideways.
+            core = body ? body.corePosition : transform.position;
+            foreach (var c in Physics.OverlapSphere(core, r, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            {
+                Vector3 away = core - c.ClosestPoint(core);
+                away.y = 0f;
+                float dist = away.magnitude;
+                if (dist < 1e-4f || dist >= r) continue;
+                transform.position += away / dist * (r - dist);
+                velocity -= away / dist * Mathf.Min(0f, Vector3.Dot(velocity, away / dist));
+            }
 
             // Ground: a downward ray from the top of the body finds the floor under the feet.
             bool was = isGrounded;
@@ -323,7 +334,7 @@ namespace RoR2
         public Ray GetAimRay() { return new Ray(aimOrigin, aimDirection); }
     }
 
-    /// <summary>Runs one entity state at a time: the next state set is entered on the next fixed step.</summary>
+    /// <summary>Runs one entity state at a time: the next state set is entered on the next fixed step or frame update.</summary>
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName;
@@ -380,7 +391,12 @@ namespace RoR2
             state?.FixedUpdate();
         }
 
-        void Update() { state?.Update(); }
+        /// <summary>A state set during the fixed steps is entered before the frame ends.</summary>
+        void Update()
+        {
+            if (nextState != null) SetState(nextState);
+            state?.Update();
+        }
 
         void OnDestroy() { state?.OnExit(); }
     }

@@ -259,8 +259,13 @@ namespace RoR2
         {
             Vector3 dir = aimVector.normalized;
             float reach = Physics.Raycast(origin, dir, out RaycastHit wall, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? wall.distance : maxDistance;
-            var hits = Physics.RaycastAll(origin, dir, reach, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
-            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            // A hurt box the muzzle is already inside (no ray reports it) is hit first, at the muzzle.
+            var hits = new List<RaycastHit>();
+            foreach (var c in Physics.OverlapSphere(origin, 0.05f, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+                hits.Add(new RaycastHit { collider = c, point = origin });
+            var ray = Physics.RaycastAll(origin, dir, reach, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
+            Array.Sort(ray, (a, b) => a.distance.CompareTo(b.distance));
+            hits.AddRange(ray);
             foreach (var h in hits)
             {
                 var found = Attack.Hostile(new[] { h.collider }, Attack.TeamOf(owner), owner);

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game assembly (RoR2): local users and their profiles and loadouts, network
- * users, the lobby, the player's master controller, the run, the stage and the network manager.
+ * users, the lobby, the player's master controller, the run and the network manager.
  * Holds only what the mod calls. There is one process and it is the host, so a local user's
  * network user is simply its own object. The host makes users with LocalUserManager.AddLocalUser.
  */
@@ -17,7 +17,7 @@ namespace RoR2
     public class UserProfile
     {
         public string fileName;
-        public KeyboardMap keyboardMap;
+        public KeyboardMap keyboardMap = new KeyboardMap();
         public Loadout loadout = new Loadout();
         /// <summary>Set when a change asks for the profile to be written; the stand-in writes no profile file.</summary>
         public bool saveRequestPending;
@@ -103,11 +103,10 @@ namespace RoR2
         void OnDisable() { if (instance == this) instance = null; }
     }
 
-    /// <summary>Marks a master as a player's; the player's input drives its body.</summary>
+    /// <summary>Marks a master as a player's, linked to that player's user.</summary>
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         public CharacterMaster master => GetComponent<CharacterMaster>();
-        public NetworkUser networkUser { get; private set; }
 
         /// <summary>
         /// Makes this the master of the user: the local user finds it as its cachedMasterController
@@ -115,7 +114,6 @@ namespace RoR2
         /// </summary>
         public void LinkToNetworkUser(NetworkUser user)
         {
-            networkUser = user;
             if (user.localUser == null) return;
             user.localUser.cachedMasterController = this;
             user.localUser.userProfile?.loadout.Copy(master.loadout);
@@ -131,13 +129,6 @@ namespace RoR2
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
-        void OnEnable() { instance = this; }
-        void OnDisable() { if (instance == this) instance = null; }
-    }
-
-    public class Stage : MonoBehaviour
-    {
-        public static Stage instance { get; private set; }
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
     }

@@ -28,13 +28,15 @@ namespace StandIn
 
         /// <summary>One frame of dt seconds: the fixed steps that fit (FixedUpdate, physics,
         /// WaitForFixedUpdate), then Start, Update, coroutines, LateUpdate, end-of-frame coroutines
-        /// and the destroys that are due.</summary>
+        /// and the destroys that are due. Start also runs before the fixed steps, so that, as in
+        /// Unity, no script gets FixedUpdate or Update before its Start.</summary>
         public static void Step(float dt)
         {
             Time.unscaled += dt;
-            double target = Time.frameTime + dt;
+            Time.frameTime += dt;
+            Time.deltaTime = dt;
             RunStarts();
-            while (Time.fixedClock + Time.fixedDeltaTime <= target + 1e-6)
+            while (Time.fixedClock + Time.fixedDeltaTime <= Time.frameTime + 1e-6)
             {
                 Time.fixedClock += Time.fixedDeltaTime;
                 Time.inFixedStep = true;
@@ -47,7 +49,6 @@ namespace StandIn
                 }
                 finally { Time.inFixedStep = false; }
             }
-            Time.frameTime = target;
             Time.deltaTime = dt;
             RunStarts();
             Pass(m => m.Update);

@@ -2,7 +2,7 @@
  * Stand-in for Unity's networking module (UnityEngine.Networking, the high-level API). It holds
  * only what the mod and the other stand-in files call. One process is the host: server and client
  * are both active, every live NetworkIdentity gets an id that FindLocalObject resolves, the
- * attributes are plain markers (a [Server] or [Command] method is a plain call), and
+ * [Server] attribute is a plain marker (such a method is a plain call), and
  * NetworkWriter/NetworkReader really write and read bytes.
  */
 using System;

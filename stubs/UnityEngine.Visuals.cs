@@ -597,25 +597,23 @@ namespace UnityEngine
         public bool isPlaying => states.Exists(s => s.enabled);
         public bool IsPlaying(string name) => this[name] is AnimationState s && s.enabled;
 
-        /// <summary>Rewinds the named state and makes it the only one on, at full weight.</summary>
+        /// <summary>Makes the named state the only one on, at full weight; its time stays as set
+        /// (Stop rewinds).</summary>
         public bool Play(string animation)
         {
             var target = this[animation];
             if (target == null) return false;
             CrossFade(animation, 0f);
-            target.time = 0f;
             return true;
         }
 
-        /// <summary>Turns the named state on at full weight and the others off: with no time
-        /// passing inside the stand-in's Animation, the fade completes at once.</summary>
+        /// <summary>As Play: with no time passing inside the stand-in's Animation, the fade
+        /// completes at once.</summary>
         public void CrossFade(string animation, float fadeLength)
         {
             var target = this[animation];
             if (target == null) return;
-            foreach (var s in states) if (s != target) { s.enabled = false; s.weight = 0f; }
-            if (!target.enabled) target.time = 0f;
-            target.enabled = true; target.weight = 1f;
+            foreach (var s in states) { s.enabled = s == target; s.weight = s == target ? 1f : 0f; }
         }
 
         public void Stop() { foreach (var s in states) { s.enabled = false; s.time = 0f; } }

@@ -277,7 +277,6 @@ namespace UnityEngine
     {
         internal bool awoken, enableSent, started;
         internal int order;
-        internal long sequence;
         internal Lifecycle.Messages messages;
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -614,6 +613,7 @@ namespace UnityEngine
         public static T FromJson<T>(string json) { return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, settings); }
     }
 
+    /// <summary>Makes Instantiate and JsonUtility keep a non-public field.</summary>
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
@@ -642,7 +642,6 @@ namespace UnityEngine
         }
 
         static readonly Dictionary<Type, Messages> messageCache = new Dictionary<Type, Messages>();
-        static long nextSequence;
 
         internal static Messages For(Type type)
         {
@@ -698,7 +697,6 @@ namespace UnityEngine
                 b.messages = For(type);
                 var attr = type.GetCustomAttribute<DefaultExecutionOrder>(false);
                 b.order = attr is object ? attr.order : 0;
-                b.sequence = ++nextSequence;
                 var list = StandIn.Engine.behaviours;
                 int i = list.Count;
                 while (i > 0 && list[i - 1].order > b.order) i--;
@@ -809,7 +807,7 @@ namespace UnityEngine
     }
 
     /// <summary>Object.Instantiate: copies a hierarchy or an asset as Unity's serializer does.</summary>
-    public static class Cloner
+    internal static class Cloner
     {
         sealed class ByReference : IEqualityComparer<object>
         {
@@ -820,10 +818,7 @@ namespace UnityEngine
         const BindingFlags AllFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Dictionary<Type, bool> plainStructs = new Dictionary<Type, bool>();
 
-        public static System.Diagnostics.Stopwatch SW = new System.Diagnostics.Stopwatch(); public static int N;
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
-        { SW.Start(); N++; try { return Clone2(original, parent, worldPositionStays, position, rotation); } finally { SW.Stop(); } }
-        internal static Object Clone2(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(new ByReference());
