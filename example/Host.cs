@@ -283,9 +283,11 @@ namespace MadaraMod.Example
             {
                 var states = b.GetComponents<EntityStateMachine>().Select(m => m.customName + "=" + (m.state != null ? m.state.GetType().Name : "none"));
                 Console.WriteLine("body " + b.name + " health=" + b.healthComponent.health.ToString("0.0") + "/" + b.healthComponent.fullHealth.ToString("0.0")
-                    + " buffs=[" + string.Join(",", buffs.Where(b.HasBuff).Select(d => d.name)) + "] pos=" + b.transform.position.ToString("F2")
+                    + " armor=" + b.armor.ToString("0") + " buffs=[" + string.Join(",", buffs.Where(b.HasBuff).Select(d => d.name)) + "] pos=" + b.transform.position.ToString("F2")
+                    + " vel=" + (b.characterMotor ? b.characterMotor.velocity.ToString("F1") : "none")
                     + " states=[" + string.Join(",", states) + "]");
             }
+            Console.WriteLine("foresight last cue: " + Foresight.LastCueText);
             if (!Player) return;
             var sl = Player.skillLocator;
             var extra = Player.GetComponent<ExtraSkillLocator>();

@@ -48,6 +48,9 @@ namespace MadaraMod.Example
                     default: Console.Error.WriteLine("unknown step " + step); return 2;
                 }
             }
+            // The run goes on for a second after the last step, so that what the steps started
+            // (a held button's release, a counter's blast, a death) lands before the summary.
+            host.Wait(1f);
             Console.WriteLine("== summary");
             host.Summary();
             return 0;

@@ -16,8 +16,6 @@ namespace MadaraMod
     {
         /// <summary>How far from the body's surface a wall still counts as beside him.</summary>
         const float Reach = 0.9f;
-        /// <summary>Seconds after a kick-off before a wall can take him again.</summary>
-        const float Regrip = 0.35f;
         /// <summary>The layers a wall must be on, set once by Install.</summary>
         static int wallMask;
 
@@ -33,7 +31,8 @@ namespace MadaraMod
         public Vector3 ViewContact { get; private set; }
 
         CharacterBody body;
-        float regripAt;
+        /// <summary>The normal of the wall he last kicked off; that wall cannot take him back before he lands.</summary>
+        Vector3 leftNormal;
         bool jumpHeld;
         Vector3 lastPos;
 
@@ -61,7 +60,8 @@ namespace MadaraMod
             Vector3 move = new Vector3(input.moveVector.x, 0f, input.moveVector.z);
 
             if (ViewRunning && pressed) { KickOff(motor); return; }
-            if (motor.isGrounded || move.sqrMagnitude < 0.01f || Time.fixedTime < regripAt || !FindWall(move, out var hit))
+            if (motor.isGrounded) leftNormal = Vector3.zero;
+            if (motor.isGrounded || move.sqrMagnitude < 0.01f || !FindWall(move, out var hit))
             {
                 ViewRunning = false;
                 return;
@@ -96,17 +96,17 @@ namespace MadaraMod
             Vector3 side = Vector3.Cross(Vector3.up, ViewRunning ? ViewTravel : move).normalized;
             Vector3[] probes = ViewRunning ? new[] { -ViewNormal, side, -side } : new[] { side, -side, move.normalized };
             foreach (var d in probes)
-                if (Physics.Raycast(from, d, out hit, reach, wallMask, QueryTriggerInteraction.Ignore) && Mathf.Abs(hit.normal.y) < 0.3f)
+                if (Physics.Raycast(from, d, out hit, reach, wallMask, QueryTriggerInteraction.Ignore) && Mathf.Abs(hit.normal.y) < 0.3f && Vector3.Dot(hit.normal, leftNormal) < 0.9f)
                     return true;
             hit = default;
             return false;
         }
 
-        /// <summary>Pushes him off the wall and up, and keeps the wall from taking him back at once.</summary>
+        /// <summary>Pushes him off the wall and up; that wall does not take him back before he lands.</summary>
         void KickOff(CharacterMotor motor)
         {
             ViewRunning = false;
-            regripAt = Time.fixedTime + Regrip;
+            leftNormal = ViewNormal;
             motor.velocity = ViewNormal * (body.moveSpeed * 1.2f) + Vector3.up * body.jumpPower + ViewTravel * motor.velocity.magnitude * 0.5f;
             motor.Motor.ForceUnground();
         }
