@@ -21,7 +21,7 @@ using Object = UnityEngine.Object;
 
 namespace MadaraMod.Example
 {
-    public sealed class Host
+    public sealed class Host : IDisposable
     {
         /// <summary>Seconds of one frame: the game's fixed step, so each frame is one fixed step.</summary>
         public static float Frame => Time.fixedDeltaTime;
@@ -104,7 +104,7 @@ namespace MadaraMod.Example
         GameObject Keep(GameObject go) { spawned.Add(go); return go; }
 
         /// <summary>Ends the stage: every body and object it made is destroyed.</summary>
-        public void End()
+        public void Dispose()
         {
             foreach (var go in spawned) if (go) Object.Destroy(go);
             Step();
