@@ -92,13 +92,20 @@ namespace MadaraMod.Example
             rig.localUserViewer = User;
             for (int i = 0; i < enemies; i++)
             {
-                var m = Keep(Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/LemurianMaster"))).GetComponent<CharacterMaster>();
-                var e = m.SpawnBody(new Vector3(0f, 0f, 5f + 4f * i), Quaternion.LookRotation(Vector3.back));
-                Keep(e.gameObject);
+                var e = SpawnEnemy(new Vector3(0f, 0f, 5f + 4f * i));
                 if (boss && i == enemies - 1) { e.isBoss = true; e.isChampion = true; }
-                Enemies.Add(e);
             }
             Wait(0.1f);
+        }
+
+        /// <summary>A stock enemy with its AI master, facing the spawn point, as the run's director spawns one.</summary>
+        public CharacterBody SpawnEnemy(Vector3 at)
+        {
+            var m = Keep(Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/LemurianMaster"))).GetComponent<CharacterMaster>();
+            var e = m.SpawnBody(at, Quaternion.LookRotation(Vector3.back));
+            Keep(e.gameObject);
+            Enemies.Add(e);
+            return e;
         }
 
         GameObject Keep(GameObject go) { spawned.Add(go); return go; }

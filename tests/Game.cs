@@ -25,7 +25,9 @@ namespace MadaraMod.Tests
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "madara-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Paths.ConfigPath);
             ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg");
-            File.WriteAllText(ConfigFile, "[M1 Battlefield Martial Arts]\nHit 1 damage = 5\n\n[Wall Run]\nSpeed at base movement = 40\n");
+            File.WriteAllText(ConfigFile, "[M1 Battlefield Martial Arts]\nHit 1 damage = 5\n\n[Wall Run]\nSpeed at base movement = 40\n\n"
+                + "[Extra skill keys (managed automatically)]\nProfile remembered = V,B\n");
+            UnityEngine.Random.InitState(7);
             LoadLog = Run(Host.Load);
         }
 

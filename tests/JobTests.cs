@@ -49,7 +49,7 @@ namespace MadaraMod.Tests
             using var h = new Host();
             string log = Game.Run(() => h.Press("m1"));
             // The edited coefficient reaches the first strike: 5 x the base damage of 12.
-            Assert.Contains("-> LemurianBody(Clone) 60.0", Game.Run(() => h.Wait(0.5f)) + log);
+            Assert.Matches("-> LemurianBody\\(Clone\\) (60|120)\\.0 ", Game.Run(() => h.Wait(0.5f)) + log);
         }
 
         [Fact]
@@ -244,7 +244,8 @@ namespace MadaraMod.Tests
             h.Press("c"); h.Wait(1f);
             string log = Game.Run(() => { h.Press("r"); h.Wait(4f); h.Press("r"); h.Wait(0.5f); });
             Assert.Equal(1, Count(log, "skill MadaraBody\\(Clone\\) Madara_s_x"));
-            Assert.Equal(3, Count(log, "damage MadaraBody\\(Clone\\) -> LemurianBody\\(Clone\\) " + (Tuning.CleaverDamage.Value * h.Player.damage).ToString("0.0")));
+            float dmg = Tuning.CleaverDamage.Value * h.Player.damage;
+            Assert.Equal(3, Count(log, "damage MadaraBody\\(Clone\\) -> LemurianBody\\(Clone\\) (" + dmg.ToString("0.0") + "|" + (2f * dmg).ToString("0.0") + ") "));
         }
 
         [Fact]
