@@ -65,7 +65,7 @@ namespace MadaraMod
         /// prefab through PrefabAPI with network registration off, and the clone is registered as
         /// an EffectDef.
         /// </summary>
-        private static GameObject MakeFx(string name, Action<GameObject> build)
+        internal static GameObject MakeFx(string name, Action<GameObject> build)
         {
             var go = new GameObject(name);
             var ec = go.AddComponent<EffectComponent>(); ec.applyScale = false; ec.parentToReferencedTransform = false;
@@ -524,24 +524,8 @@ namespace MadaraMod
         public static void Prepare()
         {
             MadaraFx.Prepare(); WindFx.Prepare(); SusanooFx.Prepare();
-            Hit = Make("MadaraHit", g => g.AddComponent<SmokeFx>());
-            CastFlash = Make("MadaraCastFlash", g => g.AddComponent<CastFlashFx>());
-        }
-
-        /// <summary>
-        /// The recipe of MadaraFx.MakeFx: an unpooled effect template that neither scales nor
-        /// parents, cloned into a prefab through PrefabAPI and registered in Effects.
-        /// </summary>
-        private static GameObject Make(string name, Action<GameObject> build)
-        {
-            var go = new GameObject(name);
-            var ec = go.AddComponent<EffectComponent>(); ec.applyScale = false; ec.parentToReferencedTransform = false;
-            go.AddComponent<VFXAttributes>().DoNotPool = true;
-            build(go);
-            var prefab = PrefabAPI.InstantiateClone(go, name, false);
-            UnityEngine.Object.DestroyImmediate(go);
-            Effects.Add(new EffectDef(prefab));
-            return prefab;
+            Hit = MadaraFx.MakeFx("MadaraHit", g => g.AddComponent<SmokeFx>());
+            CastFlash = MadaraFx.MakeFx("MadaraCastFlash", g => g.AddComponent<CastFlashFx>());
         }
 
         /// <summary>
