@@ -75,12 +75,13 @@ namespace MadaraMod.Example
 
         /// <summary>
         /// Starts a stage: the player master and survivor at the origin facing +z with the voice
-        /// chosen, the camera rig, and the enemies in a row 4 m apart from 5 m ahead.
+        /// and skin chosen, the camera rig, and the enemies in a row 4 m apart from 5 m ahead.
         /// </summary>
-        public Host(int enemies = 3, bool boss = false, VoiceLoadout.Lang voice = VoiceLoadout.Lang.Japanese)
+        public Host(int enemies = 3, bool boss = false, VoiceLoadout.Lang voice = VoiceLoadout.Lang.Japanese, uint skin = 0)
         {
             Load();
             SetVoice(voice);
+            User.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex(Plugin.Body), skin);
             var master = Keep(new GameObject("PlayerMaster")).AddComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;
             master.bodyPrefab = Plugin.Body;
@@ -270,6 +271,21 @@ namespace MadaraMod.Example
                 .ToArray();
             Console.WriteLine("keys: first extra skill=" + keys[0] + " second extra skill=" + keys[1]);
             return keys;
+        }
+
+        /// <summary>
+        /// The settings screen: binds the action (first or second extra skill, or an action id) to
+        /// the key in the profile, in place of its keyboard bind, and tells the game the binds changed.
+        /// </summary>
+        public static void Bind(string action, string key)
+        {
+            Load();
+            int id = action == "first" ? RewiredAction.FirstExtraSkill.ActionId
+                : action == "second" ? RewiredAction.SecondExtraSkill.ActionId : int.Parse(action);
+            var map = User.userProfile.keyboardMap;
+            map.DeleteElementMapsWithAction(id);
+            map.CreateElementMap(id, Rewired.Pole.Positive, (KeyCode)Enum.Parse(typeof(KeyCode), key), Rewired.ModifierKeyFlags.None);
+            InputBindingDisplayController.onBindingsChanged?.Invoke();
         }
 
         /// <summary>Spawns the mod's AI master and returns the body it got.</summary>

@@ -1,6 +1,6 @@
 /*
  * The example plays the host's part, the game with its plugin loader, on the stand-in in stubs/:
- * `dotnet run --project example -- [--enemies N] [--boss] [steps]`, with the steps of
+ * `dotnet run --project example -- [--enemies N] [--boss] [--skin N] [steps]`, with the steps of
  * ../shared/JOBS.md. It loads the mod, spawns the survivor and the enemies, runs the steps in
  * order and ends with a summary of every body and of the player's skill slots.
  */
@@ -17,16 +17,18 @@ namespace MadaraMod.Example
         {
             int enemies = 3;
             bool boss = false;
+            uint skin = 0;
             var steps = args.ToList();
             for (int i = 0; i < steps.Count; i++)
             {
                 if (steps[i] == "--boss") { boss = true; steps.RemoveAt(i--); }
                 else if (steps[i] == "--enemies" && i + 1 < steps.Count) { enemies = int.Parse(steps[i + 1]); steps.RemoveRange(i--, 2); }
+                else if (steps[i] == "--skin" && i + 1 < steps.Count) { skin = uint.Parse(steps[i + 1]); steps.RemoveRange(i--, 2); }
             }
             // The voice loadout is the profile's before the spawn, wherever the step stands.
             var voice = steps.LastOrDefault(s => s.StartsWith("voice:")) == "voice:en" ? VoiceLoadout.Lang.English : VoiceLoadout.Lang.Japanese;
             Host.Load();
-            var host = new Host(enemies, boss, voice);
+            var host = new Host(enemies, boss, voice, skin);
             foreach (var step in steps)
             {
                 Console.WriteLine("== step " + step);
@@ -43,6 +45,7 @@ namespace MadaraMod.Example
                     case "die": host.Die(); break;
                     case "lobby": Host.Lobby(arg == "en" ? VoiceLoadout.Lang.English : VoiceLoadout.Lang.Japanese); break;
                     case "keys": Host.Keys(); break;
+                    case "bind": var b = arg.Split('='); Host.Bind(b[0], b[1]); break;
                     case "voice": break;
                     case "ai": host.Ai(); break;
                     default: Console.Error.WriteLine("unknown step " + step); return 2;

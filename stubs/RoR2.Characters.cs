@@ -198,7 +198,10 @@ namespace RoR2
 
         public CharacterBody GetBody() { return body; }
 
-        /// <summary>The skills pick their loadout variants at the body's Start, after master is set here.</summary>
+        /// <summary>
+        /// The skills pick their loadout variants at the body's Start, after master is set here;
+        /// the loadout's skin is applied to the model at once.
+        /// </summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             var go = Instantiate(bodyPrefab, position, rotation);
@@ -206,6 +209,9 @@ namespace RoR2
             if (body) body.master = this;
             var team = go.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
+            var model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
+            var skins = model ? model.GetComponent<ModelSkinController>() : null;
+            if (skins) skins.ApplySkin((int)loadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(go)));
             return body;
         }
     }

@@ -28,7 +28,8 @@ namespace RoR2.UI
 {
     /// <summary>
     /// The character select screen: shows the display prefab of the survivor the first local
-    /// user picked (NetworkUser.bodyIndexPreference), made again whenever the pick changes.
+    /// user picked (NetworkUser.bodyIndexPreference), in the skin of the user's loadout, made
+    /// again whenever the pick changes.
     /// </summary>
     public class CharacterSelectController : MonoBehaviour
     {
@@ -45,6 +46,8 @@ namespace RoR2.UI
             if (currentDisplay) Destroy(currentDisplay);
             var survivor = SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(pick));
             currentDisplay = survivor && survivor.displayPrefab ? Instantiate(survivor.displayPrefab, transform) : null;
+            var skins = currentDisplay ? currentDisplay.GetComponentInChildren<ModelSkinController>() : null;
+            if (skins) skins.ApplySkin((int)user.localUser.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(pick));
         }
     }
 }

@@ -32,17 +32,22 @@ namespace RoR2
         /// <summary>Makes target hold the same choices, as a master takes its player's loadout.</summary>
         public void Copy(Loadout target) { bodyLoadoutManager.CopyTo(target.bodyLoadoutManager); }
 
-        /// <summary>The chosen variant of each skill slot per body; an unset slot is variant 0.</summary>
+        /// <summary>The chosen variant of each skill slot and the chosen skin per body; an unset one is 0.</summary>
         public class BodyLoadoutManager
         {
             readonly Dictionary<(BodyIndex, int), uint> variants = new Dictionary<(BodyIndex, int), uint>();
+            readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlot) =>
                 variants.TryGetValue((bodyIndex, skillSlot), out uint v) ? v : 0u;
             public void SetSkillVariant(BodyIndex bodyIndex, int skillSlot, uint skillVariant) { variants[(bodyIndex, skillSlot)] = skillVariant; }
+            public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out uint s) ? s : 0u;
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { skins[bodyIndex] = skinIndex; }
             internal void CopyTo(BodyLoadoutManager target)
             {
                 target.variants.Clear();
                 foreach (var pair in variants) target.variants.Add(pair.Key, pair.Value);
+                target.skins.Clear();
+                foreach (var pair in skins) target.skins.Add(pair.Key, pair.Value);
             }
         }
     }

@@ -57,6 +57,9 @@ namespace MadaraMod.Tests
         {
             Assert.Equal(new[] { "X", "C" }, Host.Keys());
             Assert.Contains("= X,C", File.ReadAllText(Game.ConfigFile));
+            // A rebinding on the settings screen is remembered for the profile.
+            Host.Bind("first", "Z");
+            Assert.Contains("Profile example = Z,C", File.ReadAllText(Game.ConfigFile));
         }
 
         [Fact]
@@ -314,10 +317,10 @@ namespace MadaraMod.Tests
         }
 
         [Fact]
-        public void RigIsBuiltOnBodyAndDisplay()
+        public void RigIsBuiltOnBodyAndDisplayInTheChosenSkin()
         {
-            using var h = new Host(0);
-            Assert.NotNull(CharVisual.Find(h.Player));
+            using var h = new Host(0, skin: 2);
+            Assert.Equal(2, CharVisual.ShownSkin(CharVisual.Find(h.Player)));
             Assert.NotEmpty(h.Player.GetComponentsInChildren<SkinnedMeshRenderer>(true));
             Assert.NotEmpty(Plugin.Display.GetComponentsInChildren<SkinnedMeshRenderer>(true));
         }

@@ -191,7 +191,7 @@ namespace MadaraMod.Tests
         }
 
         [Fact]
-        public void InputsKeepTakenKeysRestoreRememberedOnesAndRemember()
+        public void InputsKeepTakenKeysAndRestoreRememberedOnes()
         {
             var taken = Profile("taken");
             taken.keyboardMap.CreateElementMap(7, Pole.Positive, KeyCode.C, ModifierKeyFlags.None);
@@ -203,13 +203,6 @@ namespace MadaraMod.Tests
             var remembered = Profile("remembered");
             LocalUserManager.AddLocalUser(remembered).ApplyUserProfileBindingsToRewiredPlayer();
             Assert.Equal(new[] { "V", "B" }, Keys(remembered));
-
-            // A change of bindings is remembered for the profile.
-            var first = ExtraSkillSlots.RewiredAction.FirstExtraSkill.ActionId;
-            taken.keyboardMap.DeleteElementMapsWithAction(first);
-            taken.keyboardMap.CreateElementMap(first, Pole.Positive, KeyCode.Z, ModifierKeyFlags.None);
-            InputBindingDisplayController.onBindingsChanged();
-            Assert.Contains("Profile taken = Z,G", System.IO.File.ReadAllText(Game.ConfigFile));
         }
 
         static UserProfile Profile(string name)
