@@ -29,10 +29,10 @@ namespace MadaraMod
         // hitstop
         private float pauseAge, pauseUntil = -9f;
         /// <summary>
-        /// Holds Age at its current value for s seconds and shifts started by s, so playback
-        /// resumes without a jump.
+        /// Holds Age at its current value for s seconds and shifts started by s, less what is
+        /// left of a pause still running, so playback resumes without a jump.
         /// </summary>
-        public void Pause(float s) { pauseAge = Age; pauseUntil = Time.time + s; started += s; }
+        public void Pause(float s) { pauseAge = Age; started += s - Mathf.Max(0f, pauseUntil - Time.time); pauseUntil = Time.time + s; }
         public float Age => Time.time < pauseUntil ? pauseAge : Time.time - started;
         /// <summary>
         /// Progress is Age/duration clamped to 0..1, with duration at least .01; start 10, end 30,

@@ -380,7 +380,7 @@ namespace MadaraMod
             for (int i = 0; i < blade.Count; i++) { vs.Add(blade[i][0]); vs.Add(blade[i][1]); float t = i / (blade.Count - 1f); uv.Add(new Vector2(t, 0)); uv.Add(new Vector2(t, 1));
                 if (i > 0) { int v = i * 2; ti.AddRange(new[] { v - 2, v - 1, v + 1, v - 2, v + 1, v }); } }
             slashMesh.Clear(); slashMesh.SetVertices(vs); slashMesh.SetUVs(0, uv); slashMesh.SetTriangles(ti, 0); slashMesh.RecalculateBounds();
-            slash.enabled = false;
+            slash.enabled = true;
 
             pts.Clear(); jag.Clear();
             float ph = UnityEngine.Random.value * 50f;

@@ -116,15 +116,15 @@ public sealed class DashTrail : MonoBehaviour
     /// </summary>
     private void LateUpdate()
     {
+        // Once the window has closed, the whip cadence is dropped so that a later Perfect, which
+        // keeps interval, snaps at the default rate.
+        if (Time.time >= until) interval = -1f;
         if (Time.time >= until || !v || v.Dying) return;
         if (Time.time >= next)
         {
             next = Time.time + (interval > 0f ? interval : Interval);
             Snap(v, strength);
         }
-        // As the window closes, the whip cadence is dropped so that a later Perfect, which keeps
-        // interval, snaps at the default rate.
-        if (Time.time + 0.001f >= until) interval = -1f;
     }
     private static void Snap(CharVisual v, float strength)
     {

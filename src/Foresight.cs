@@ -577,7 +577,15 @@ namespace MadaraMod
                 }
                 else
                 {
-                    if (slotBody[i] != who) { slotBody[i] = who; spinAngle[i] = 0; }
+                    if (slotBody[i] != who)
+                    {
+                        // A body that moves up from a later slot brings its spin angle along, so a
+                        // change in order doesn't snap its eye; a new body starts at zero.
+                        int j = System.Array.IndexOf(slotBody, who);
+                        if (j > i) { slotBody[j] = slotBody[i]; (spinAngle[i], spinAngle[j]) = (spinAngle[j], spinAngle[i]); }
+                        else spinAngle[i] = 0;
+                        slotBody[i] = who;
+                    }
                     float age = Time.time - activeSince[who];
                     // spins fast on arrival and slows to a drift over 0.6s, with a brief size pop
                     float spin = Mathf.Lerp(700f, 90f, Mathf.Clamp01(age / 0.6f));

@@ -899,6 +899,7 @@ namespace MadaraMod
         private void OnDestroy()
         {
             if (q != null) foreach (var g in q) if (g) Object.Destroy(g);
+            if (m) Object.Destroy(m);
         }
     }
 

@@ -875,6 +875,8 @@ namespace MadaraMod
             t0 = Time.time;
             running = true;
             ticks.Clear();
+            pending.Clear();
+            pendingAt = 0;
             // The first damage tick can happen on the first physics step.
             nextTick = Time.fixedTime;
             tickNo = 0;

@@ -408,6 +408,7 @@ namespace MadaraMod
             activatedAt = ServerNow;
             EndAt = activatedAt + dur;
             CleaverUsed = false;
+            CleaverDeferred = false;
             // Bit 4 covers the timer, the cleaver flag and the guard state; ServerSetForm marks
             // the form itself with bit 1.
             SetDirtyBit(4u);

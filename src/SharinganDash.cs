@@ -63,8 +63,8 @@ namespace MadaraMod
             // press-window test at capture
             if (isAuthority && Foresight.ImminentWithin(gameObject, Tuning.PerfectWindow.Value))
                 perfectAtPress = true;
-            // The press test is set only on the authority and the reward is granted only on the
-            // server, so both happen together only when the server has authority.
+            // The press test runs only on the authority and the reward is granted only on the
+            // server; a client's result reaches the server through OnDeserialize below.
             if (perfectAtPress && NetworkServer.active && mc)
                 mc.ServerPerfectDodge(characterBody.corePosition, Foresight.ImminentSource(gameObject), "projectile", "foresight");
 
@@ -109,5 +109,11 @@ namespace MadaraMod
         /// Only a Death-priority state can interrupt the dash.
         /// </summary>
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
+
+        /// <summary>
+        /// The press test's result is sent as a bool, so the server can grant what a client saw.
+        /// </summary>
+        public override void OnSerialize(NetworkWriter writer) { base.OnSerialize(writer); writer.Write(perfectAtPress); }
+        public override void OnDeserialize(NetworkReader reader) { base.OnDeserialize(reader); perfectAtPress = reader.ReadBoolean(); }
     }
 }

@@ -412,7 +412,7 @@ public sealed class YasakaMagatama : BaseSkillState
     }
 
     public override InterruptPriority GetMinimumInterruptPriority() =>
-        thrown >= count ? InterruptPriority.PrioritySkill : InterruptPriority.Skill;
+        thrown >= count ? InterruptPriority.Skill : InterruptPriority.PrioritySkill;
 }
 
 /// <summary>

@@ -345,7 +345,7 @@ namespace MadaraMod
                 for (int i = 0; i < 24; i++)
                 {
                     float y0 = 1f - 2f * i / 24f, y1 = 1f - 2f * (i + 1) / 24f;
-                    Quad(new Vector2(Xo(y0), y0), new Vector2(Xi(y0), y0), new Vector2(Xi(y1), y1), new Vector2(Xo(y1), y1));
+                    Quad(new Vector2(Xo(y0), y0), new Vector2(Xo(y1), y1), new Vector2(Xi(y1), y1), new Vector2(Xi(y0), y0));
                     out_.Add(new Vector2(Xo(y0), y0));
                 }
                 // The outline continues from the bottom point around the cutout's half circle,

@@ -241,9 +241,10 @@ namespace MadaraMod
         bool groundedBefore = true;
         float lookBreath = 1f;
         /// <summary>
-        /// Per-instance row into the Perlin field, so flicker differs between constructs.
+        /// Per-instance row into the Perlin field, so flicker differs between constructs. Drawn in
+        /// Start, since the engine's Random can't be used in a component's field initializers.
         /// </summary>
-        float seed = Random.Range(0f, 100f);
+        float seed;
 
         bool trailOn;
         Light glow;
@@ -363,6 +364,7 @@ namespace MadaraMod
         /// </summary>
         void Start()
         {
+            seed = Random.Range(0f, 100f);
             body = madara ? madara.body : null;
             if (!body) { enabled = false; return; }
             ctrl = body.GetComponent<MadaraController>();
@@ -558,8 +560,8 @@ namespace MadaraMod
             float age = Time.time - phaseStart;
             if (State == Phase.Building && age >= BuildTime) { State = Phase.Shown; phaseStart = Time.time; }
             // A dead body's dissolve ends after 0.35 s. Ending hides the root and stops the trail,
-            // slash ribbon and band together.
-            if (State == Phase.Dissolving && age >= (alive ? DissolveTime : 0.35f)) { State = Phase.Hidden; Root.gameObject.SetActive(false); trail.emitting = false; slash.Clear(); if (band) band.SetActive(false); return; }
+            // slash ribbon, band and light pool together.
+            if (State == Phase.Dissolving && age >= (alive ? DissolveTime : 0.35f)) { State = Phase.Hidden; Root.gameObject.SetActive(false); trail.emitting = false; slash.Clear(); if (band) band.SetActive(false); if (pool) pool.SetActive(false); return; }
 
             Root.position = madara.Presentation.position;
             // Only yaw is followed; a forward that is nearly vertical leaves the last rotation in
@@ -1358,14 +1360,16 @@ namespace MadaraMod
         /// Soft light pool on the ground under the construct.
         void Ground(float k, float scale)
         {
-            // The pool is created on first use under this object, not Root. It is placed by a
-            // 4-unit ray down from one unit above Root and lifted 0.08 along the hit normal; when
-            // the ray misses it sits at Root.
+            // The pool is created on first use under this object, not Root, and shown again after
+            // an ended dissolve or a giant's fade hid it. It is placed by a 4-unit ray down from
+            // one unit above Root and lifted 0.08 along the hit normal; when the ray misses it
+            // sits at Root.
             if (!pool)
             {
                 poolMat = Fx.Additive(Fx.Soft);
                 pool = Fx.Quad(transform, poolMat, "Susanoo light pool");
             }
+            if (!pool.activeSelf) pool.SetActive(true);
             Vector3 at = Root.position;
             if (Physics.Raycast(at + Vector3.up, Vector3.down, out var hit, 4f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 at = hit.point + hit.normal * 0.08f;

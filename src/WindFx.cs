@@ -188,15 +188,14 @@ namespace MadaraMod {
         }
         // Open ribbon along a helix: sweep degrees around local +Z, pitch = net rise(+Z)
         // over the sweep, width = cross-section extent.
-        static readonly Dictionary<int, Mesh> helixCache = new Dictionary<int, Mesh>();
+        static readonly Dictionary<(int, int, int, int, bool), Mesh> helixCache = new Dictionary<(int, int, int, int, bool), Mesh>();
         // radialMix: radial↔height ratio of the cross-section vector
         // taper: 0 at both ends, 1 in the middle
         public static Mesh Helix(float sweepDeg, float pitch, float width, float radialMix = 0.8f, bool taper = false) {
-            // The key packs each argument into one int after truncation, so nearby values share a
-            // mesh. For example, widths 0.551 and 0.559 both count as 55. Worked for SweepArcOld's
-            // full sweep, Helix(330, 0.5, 0.55, 0.35, true): (330×1000+50)×100 + 55 + 3×7 +
-            // 500000007 = 533005083.
-            int key = ((int)sweepDeg * 1000 + (int)(pitch * 100)) * 100 + (int)(width * 100) + (int)(radialMix * 10) * 7 + (taper ? 500000007 : 0);
+            // The key holds each argument after truncation, so nearby values share a mesh. For
+            // example, widths 0.551 and 0.559 both count as 55. SweepArcOld's full sweep,
+            // Helix(330, 0.5, 0.55, 0.35, true), gives (330, 50, 55, 3, true).
+            var key = ((int)sweepDeg, (int)(pitch * 100), (int)(width * 100), (int)(radialMix * 10), taper);
             // A cached mesh that has since been destroyed fails the truthiness test and is
             // rebuilt.
             if (helixCache.TryGetValue(key, out var cached) && cached) return cached;

@@ -205,6 +205,10 @@ namespace MadaraMod.Tests
             string log = Game.Run(() => { h.Press("m2"); h.Wait(2f); });
             Assert.Contains("Weapon YasakaMagatama", log);
             Assert.True(Count(log, "damage MadaraBody\\(Clone\\) -> LemurianBody") >= 3);
+            // Both faces of the bead, body and head alike, are lit from outside.
+            var mesh = SusanooFx.MagatamaMesh;
+            var v = mesh.vertices; var n = mesh.normals;
+            Assert.All(Enumerable.Range(0, v.Length).Where(i => Mathf.Abs(n[i].z) > 0.5f), i => Assert.True(n[i].z * v[i].z > 0f));
         }
 
         [Fact]
@@ -245,7 +249,14 @@ namespace MadaraMod.Tests
         {
             using var h = new Host();
             h.Press("c"); h.Wait(1f);
-            string log = Game.Run(() => { h.Press("r"); h.Wait(4f); h.Press("r"); h.Wait(0.5f); });
+            bool slashShown = false;
+            string log = Game.Run(() =>
+            {
+                h.Press("r");
+                for (float t = 0f; t < 4f; t += Host.Frame) { h.Step(); slashShown |= Object.FindObjectsOfType<MeshRenderer>().Any(r => r.name == "slash" && r.enabled); }
+                h.Press("r"); h.Wait(0.5f);
+            });
+            Assert.True(slashShown, "the sky slash is shown at the impact");
             Assert.Equal(1, Count(log, "skill MadaraBody\\(Clone\\) Madara_s_x"));
             float dmg = Tuning.CleaverDamage.Value * h.Player.damage;
             Assert.Equal(3, Count(log, "damage MadaraBody\\(Clone\\) -> LemurianBody\\(Clone\\) (" + dmg.ToString("0.0") + "|" + (2f * dmg).ToString("0.0") + ") "));
