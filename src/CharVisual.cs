@@ -709,7 +709,7 @@ public sealed class CharVisual : MonoBehaviour {
         // otherwise it takes the body's facing plus yawNow.
         Quaternion world = w ? wallRot : facing * Quaternion.AngleAxis(yawNow, Vector3.up);
         Presentation.rotation = Quaternion.Slerp(Presentation.rotation, world, 1f - Mathf.Exp(-Time.deltaTime * (w ? 18f : 20f)));
-        var modelRoot = body.modelLocator ? body.modelLocator.modelParentTransform : null;
+        var modelRoot = body.modelLocator ? body.modelLocator.modelBaseTransform : null;
         // Keeps the pivot at the feet by adding the foot position's offset from the model parent,
         // or using the foot position itself when there is no parent.
         Presentation.position = modelRoot ? transform.position + (body.footPosition - modelRoot.position) : body.footPosition;

@@ -125,7 +125,7 @@ namespace RoR2
     {
         public Transform modelTransform;
         /// <summary>The transform the model hangs from.</summary>
-        public Transform modelParentTransform;
+        public Transform modelBaseTransform;
     }
 
     /// <summary>How the character select and logbook panels frame the model.</summary>

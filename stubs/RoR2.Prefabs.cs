@@ -161,7 +161,7 @@ namespace RoR2
             var model = Model(modelBase.transform, modelName, height);
             var locator = go.AddComponent<ModelLocator>();
             locator.modelTransform = model.transform;
-            locator.modelParentTransform = modelBase.transform;
+            locator.modelBaseTransform = modelBase.transform;
 
             var box = Child(model.transform, "HurtBox", Vector3.up * height * 0.5f);
             box.layer = LayerIndex.entityPrecise.intVal;
