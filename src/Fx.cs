@@ -553,16 +553,15 @@ namespace MadaraMod
         /// <summary>
         /// A child particle system for scripted bursts: it simulates in world space, emits nothing
         /// by itself (callers Emit), and its particles grow a little and fade out over their life.
-        /// By position the three floats are start size, start lifetime and start speed.
         /// </summary>
-        public static ParticleSystem Particles(Transform parent, Material mat, Color color, float sizeA, float sizeB, float life, int maxParticles)
+        public static ParticleSystem Particles(Transform parent, Material mat, Color color, float size, float lifetime, float speed, int maxParticles)
         {
             var go = new GameObject("MadaraParticles");
             go.transform.SetParent(parent, false);
             var ps = go.AddComponent<ParticleSystem>();
             var main = ps.main;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.startColor = color; main.startSize = sizeA; main.startLifetime = sizeB; main.startSpeed = life;
+            main.startColor = color; main.startSize = size; main.startLifetime = lifetime; main.startSpeed = speed;
             main.maxParticles = maxParticles;
             var em = ps.emission; em.enabled = false;
             var sz = ps.sizeOverLifetime; sz.enabled = true;

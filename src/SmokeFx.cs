@@ -19,7 +19,7 @@ namespace MadaraMod
 
             // the smoke — lots of particles, opaque, big, swelling over their life
             var p = Fx.Particles(transform, Fx.SmokeMat, new Color(0.97f, 0.97f, 0.95f, 0.92f),
-                sizeA: 1.05f * k, sizeB: 0.7f, life: 2.6f * k, maxParticles: 40);
+                size: 1.05f * k, lifetime: 0.7f, speed: 2.6f * k, maxParticles: 40);
             var shape = p.shape; shape.radius = 0.35f * k;
             var main = p.main;
             main.gravityModifier = -0.1f;                    // a light lift — it rolls up and away
@@ -35,7 +35,7 @@ namespace MadaraMod
 
             // hot white core at the centre
             var core = Fx.Particles(transform, Fx.Glow, new Color(1f, 1f, 1f, 0.45f),
-                sizeA: 1.4f * k, sizeB: 0.16f, life: 0f, maxParticles: 2);
+                size: 1.4f * k, lifetime: 0.16f, speed: 0f, maxParticles: 2);
             core.Emit(1);
         }
     }
