@@ -170,11 +170,11 @@ namespace MadaraMod
         /// </summary>
         public static int[] WispRegionCount = new int[16];
         /// <summary>
-        /// wispNext steps round-robin through the regions; wispAcc5 carries the fractional part of
-        /// the aura emit rate between frames.
+        /// wispNext steps round-robin through the regions; auraWispAcc carries the fractional part
+        /// of the aura emit rate between frames.
         /// </summary>
         int wispNext;
-        float wispAcc5;
+        float auraWispAcc;
         /// <summary>
         /// Line materials keyed by source texture so parts sharing a sheet share one material.
         /// Cape, wings and grip parts use the fine map, whose alpha is scaled down by FineLineK.
@@ -190,15 +190,15 @@ namespace MadaraMod
         /// built once per process.
         /// </summary>
         static readonly Dictionary<Texture2D, Texture2D> chakraCache = new Dictionary<Texture2D, Texture2D>();
-        static readonly Dictionary<Texture2D, Texture2D> chakra5Cache = new Dictionary<Texture2D, Texture2D>();
+        static readonly Dictionary<Texture2D, Texture2D> chakraShellCache = new Dictionary<Texture2D, Texture2D>();
         static readonly Dictionary<float, Texture2D> flowTex = new Dictionary<float, Texture2D>();
-        public static float RimR5 = 0.22f, RimG5 = 0.55f, RimB5 = 1f, RimIntensity = 0.62f, RimWidth = 0.035f;
+        public static float HullRimR = 0.22f, HullRimG = 0.55f, HullRimB = 1f, RimIntensity = 0.62f, RimWidth = 0.035f;
         public static float ConR = 0.2f, ConG = 0.52f, ConB = 1f, EyeGlow = 2.2f, FineLineK = 0.15f;
         public static float AuraR = 0.17f, AuraG = 0.42f, AuraB = 0.8f, AuraOpacity = 0.3f, AuraScale = 0.32f, AuraPower = 2.2f;
         public static float AuraDensity = 1f;
-        public static float WispRate5 = 16f, WispAlpha = 0.8f, WispScale = 1f, WispTrail = 0.35f;
+        public static float AuraWispRate = 16f, WispAlpha = 0.8f, WispScale = 1f, WispTrail = 0.35f;
         /// <summary>
-        /// ApplyPart tests bit 2 for outer wings and bit 1 for the outer torso, and P5Colors tests
+        /// ApplyPart tests bit 2 for outer wings and bit 1 for the outer torso, and LayerColors tests
         /// bit 4 for the separate arm hull. The default 5 turns on body and arms.
         /// </summary>
         public static int AuraParts = 5;               // bit0 body, bit1 wings, bit2 arms
@@ -357,8 +357,8 @@ namespace MadaraMod
         public bool Visible => State != Phase.Hidden;
 
         /// <summary>
-        /// The order matters. parts must be filled before SetupP5, which reads their textures.
-        /// SetupP5 must run before BuildArmsAura, which needs auraMat and rimMat. Root must exist
+        /// The order matters. parts must be filled before SetupLayers, which reads their textures.
+        /// SetupLayers must run before BuildArmsAura, which needs auraMat and rimMat. Root must exist
         /// before BuildRibArcs, BuildWispPoints and the band. Without a body the component disables
         /// itself and builds nothing.
         /// </summary>
@@ -389,9 +389,9 @@ namespace MadaraMod
                 var src = smr.sharedMaterial ? smr.sharedMaterial.mainTexture : null;
 
                 var m = Fx.Transparent(fire);
-                // A missing source texture falls back to Fx.Soft; shell sheets go through Chakra5
+                // A missing source texture falls back to Fx.Soft; shell sheets go through ChakraShell
                 // and are cached by source.
-                m.mainTexture = src ? (fire ? src : Chakra5(src as Texture2D)) : Fx.Soft;
+                m.mainTexture = src ? (fire ? src : ChakraShell(src as Texture2D)) : Fx.Soft;
                 // Cull value 2 is CullMode.Back. Queue 2990 puts the shell after preMat at 2989
                 // and before the edge, rim and line passes at 2991 to 2993.
                 if (!fire) { m.SetInt("_Cull", 2); m.renderQueue = 2990; }
@@ -401,7 +401,7 @@ namespace MadaraMod
                 smr.receiveShadows = false;
                 smr.quality = SkinQuality.Bone2;
 
-                if (!fire) Living5(m, FlowLoShell);
+                if (!fire) LivingFlow(m, FlowLoShell);
 
                 // Only body_0 pieces of the five big regions are outer; that flag decides which
                 // parts get aura hulls, which count as the arm mesh, and which are sampled for
@@ -410,7 +410,7 @@ namespace MadaraMod
                 parts.Add(new Part { r = smr, m = m, region = region, fire = fire, crest = raw.Contains("fire_hair"),
                     src = fire ? null : src as Texture2D, outer = outer, tsuba = raw.Contains("eff02"), star = raw.Contains("tsuba"), eye = raw.Contains("eye_"), grip = raw.Contains("grip"), blade = raw.Contains("_eff") && !raw.Contains("eff02") });
             }
-            SetupP5();
+            SetupLayers();
             // Forces ApplyPerfMask on the first Look, which is what first gives each shell part
             // its stacked materials.
             appliedMask = -1;
@@ -751,10 +751,10 @@ namespace MadaraMod
                 }
             }
             // maxK is the strongest visible part's weight, thinned in Giant mode; it drives the
-            // light, envelopes, pool, wisps and the P5 layers.
+            // light, envelopes, pool, wisps and the layered passes.
             maxK *= gScale;
 
-            P5Colors(maxK, breath, atkPulse, scale, now);
+            LayerColors(maxK, breath, atkPulse, scale, now);
             if (envIn)
             {
                 float osc = Mathf.Sin(now * EnvHz * 6.2832f);
@@ -1018,7 +1018,7 @@ namespace MadaraMod
 
         /// <summary>
         /// Logs the shader's property names once per process. Returns null without a fresnel term;
-        /// SetupP5 builds rimMat through Hull instead.
+        /// SetupLayers builds rimMat through Hull instead.
         /// </summary>
         static Material RimMaterial()
         {
@@ -1381,7 +1381,7 @@ namespace MadaraMod
         }
 
         /// <summary>
-        /// Also starts an attack pulse of the same strength, so the P5 layers brighten with the
+        /// Also starts an attack pulse of the same strength, so the layered passes brighten with the
         /// eyes.
         /// </summary>
         public void EyeFlare(float strength) { eyeAt = Time.time; eyeStr = strength; AttackPulse(strength); }
@@ -1534,7 +1534,7 @@ namespace MadaraMod
             return m;
         }
 
-        void SetupP5()
+        void SetupLayers()
         {
             preMat = Fx.Transparent(false);
             preMat.mainTexture = Texture2D.whiteTexture;
@@ -1552,10 +1552,10 @@ namespace MadaraMod
             edgeMat.mainTexture = Texture2D.whiteTexture;
             edgeMat.SetInt("_Cull", (int)CullMode.Back);
             edgeMat.renderQueue = 2991;
-            Living5(edgeMat, FlowLoEdge);
+            LivingFlow(edgeMat, FlowLoEdge);
 
             // The rim hull sits RimWidth out; the inner aura uses half of AuraScale and draws
-            // before the outer at 2980 against 2981. P5Colors resets these offsets every frame.
+            // before the outer at 2980 against 2981. LayerColors resets these offsets every frame.
             rimMat = Hull(true, 2992, RimWidth);
             auraIn = Hull(false, 2980, AuraScale * 0.5f);
             auraMat = Hull(false, 2981, AuraScale);
@@ -1725,7 +1725,7 @@ namespace MadaraMod
         /// attack boost. The arm hulls switch on and off with the arm renderer and the same mask
         /// bits as the body layers.
         /// </summary>
-        void P5Colors(float total, float breath, float flash, float scale, float t)
+        void LayerColors(float total, float breath, float flash, float scale, float t)
         {
             if (auraArms)
             {
@@ -1744,7 +1744,7 @@ namespace MadaraMod
             if (rimMat)
             {
                 rimMat.SetFloat("_OffsetAmount", RimWidth * scale);
-                rimMat.SetColor("_TintColor", new Color(RimR5 * BloomMul, RimG5 * BloomMul, RimB5 * BloomMul, Mathf.Clamp01(RimIntensity * total * (1f + flash * 0.8f + atk * 0.4f))));
+                rimMat.SetColor("_TintColor", new Color(HullRimR * BloomMul, HullRimG * BloomMul, HullRimB * BloomMul, Mathf.Clamp01(RimIntensity * total * (1f + flash * 0.8f + atk * 0.4f))));
             }
             foreach (var kv in lineMats)
                 if (kv.Value) kv.Value.SetColor("_TintColor", new Color(ConR, ConG, ConB, Mathf.Clamp01(LineIntensity * total * (1f + flash * 0.6f + atk * 0.3f))));
@@ -1775,7 +1775,7 @@ namespace MadaraMod
         }
 
         /// Remaps a body sheet to a dark blue base with brighter line detail.
-        public static Texture Chakra5(Texture2D src)
+        public static Texture ChakraShell(Texture2D src)
         {
             // Pixel brightness is the largest channel, normalised to the sheet's own darkest and
             // brightest. A flat sheet makes InverseLerp return 0 everywhere, giving pure base
@@ -1783,7 +1783,7 @@ namespace MadaraMod
             // rises from 0.62 to 0.8 on lines. Only successes are cached, and a sheet that cannot
             // be read comes back as itself.
             if (!src) return Fx.Soft;
-            if (chakra5Cache.TryGetValue(src, out var hit)) return hit;
+            if (chakraShellCache.TryGetValue(src, out var hit)) return hit;
             try
             {
                 var px = src.GetPixels();
@@ -1803,7 +1803,7 @@ namespace MadaraMod
                 dst.SetPixels(px); dst.Apply(true, true);
                 // The Arm colours are read at the first remap of each sheet; later changes do not
                 // reach cached results.
-                return chakra5Cache[src] = dst;
+                return chakraShellCache[src] = dst;
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("MADARA_SUSANOO chakra5 remap " + e.Message); return src; }
         }
@@ -1814,7 +1814,7 @@ namespace MadaraMod
             {
                 // Output is white with alpha equal to the square of a smoothstep between LineLo
                 // and LineHi. With defaults, a pixel at 0.7 normalised brightness gives 0.5, so
-                // alpha 0.25. Results are not cached here; SetupP5 caches the materials.
+                // alpha 0.25. Results are not cached here; SetupLayers caches the materials.
                 var px = src.GetPixels();
                 float lo = 1f, hi = 0f;
                 foreach (var c in px) { float l = Mathf.Max(c.r, Mathf.Max(c.g, c.b)); lo = Mathf.Min(lo, l); hi = Mathf.Max(hi, l); }
@@ -1835,7 +1835,7 @@ namespace MadaraMod
         /// Uses the same two-layer cloud setup as Living but with flow noise whose floor is lo, so
         /// the shell never drops below that grey.
         /// </summary>
-        static void Living5(Material m, float lo)
+        static void LivingFlow(Material m, float lo)
         {
             m.EnableKeyword("USE_CLOUDS"); m.SetFloat("_CloudsOn", 1f);
             var t = FlowTex(lo);
@@ -1983,14 +1983,14 @@ namespace MadaraMod
             // WispFar.
             float lod = Giant ? 1f : dist > WispFar ? 0f : dist > WispFar * 0.5f ? 0.5f : 1f;
             float atk = Mathf.Clamp01((attackUntil - Time.time) / 0.5f) * AttackBoost * attackStr;
-            wispAcc5 += Time.deltaTime * WispRate5 * AuraDensity * lod * total * (State == Phase.Dissolving ? 2f : 1f) * (1f + atk);
+            auraWispAcc += Time.deltaTime * AuraWispRate * AuraDensity * lod * total * (State == Phase.Dissolving ? 2f : 1f) * (1f + atk);
             var vel = Motion ? Motion.Velocity : Vector3.zero;
             // Lifetime shrinks with speed: at 10 m/s it is 1 / 1.6 = 0.625×, so trails stay short
             // when moving fast.
             float life = 1f / (1f + vel.magnitude * 0.06f);
-            while (wispAcc5 >= 1f)
+            while (auraWispAcc >= 1f)
             {
-                wispAcc5 -= 1f;
+                auraWispAcc -= 1f;
                 // Round-robin over the shuffled regions spreads consecutive wisps across the body.
                 int ri = wispNext++ % wispRegions.Count;
                 var region = wispRegions[ri];
@@ -2188,7 +2188,7 @@ namespace MadaraMod
         /// Remaps a body sheet between the base and line colours.
         public static Texture Chakra(Texture2D src)
         {
-            // Same brightness normalisation as Chakra5. Colour runs from the Base colour to the
+            // Same brightness normalisation as ChakraShell. Colour runs from the Base colour to the
             // Line colour and alpha from BaseA to 1 as lines brighten. Only successes are cached;
             // an unreadable sheet comes back as itself.
             if (!src) return Fx.Soft;
