@@ -295,8 +295,7 @@ namespace MadaraMod
             var light = obj.AddComponent<Light>();
             light.color = MadaraFx.Blue; light.range = 18f; light.intensity = 3.5f;
             obj.AddComponent<LightFade>().life = 1.3f;
-            Vector3 at = obj.transform.position;
-            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = 1.2f, frequency = 18f }, 0.5f, 30f, true);
+            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(obj.transform.position, new Wave { amplitude = 1.2f, frequency = 18f }, 0.5f, 30f, true);
             Object.Destroy(obj, 2.2f);
         }
 
@@ -509,13 +508,13 @@ namespace MadaraMod
             // seconds and RepeatDist units of the last full repeat blast. Lite blasts do not
             // update lastFull, so a quick chain of hits turns full again once 0.45 s have passed
             // since that full blast.
-            bool el = repeat && Time.time - lastFull < RepeatWindow && (at - lastFullAt).sqrMagnitude < RepeatDist * RepeatDist;
+            bool lite = repeat && Time.time - lastFull < RepeatWindow && (at - lastFullAt).sqrMagnitude < RepeatDist * RepeatDist;
             // Casts down from 0.6 units above the point, as far as R * 0.8 + 1.5 (3.04 for R =
             // 1.92), ignoring triggers; the hit supplies the lift, dust and field ground data.
             bool gOk = Physics.Raycast(at + Vector3.up * 0.6f, Vector3.down, out var h, R * 0.8f + 1.5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             // The lite path uses no pooled blast; it only emits a smaller detonation, raised by
             // 0.4 * w when ground was found.
-            if (el) { Lites++; ChakraFx.Detonation(at + (gOk ? Vector3.up * 0.4f * w : Vector3.zero), R * MagaK * YasakaK * LiteSize, LiteCount); }
+            if (lite) { Lites++; ChakraFx.Detonation(at + (gOk ? Vector3.up * 0.4f * w : Vector3.zero), R * MagaK * YasakaK * LiteSize, LiteCount); }
             else
             {
             Fulls++;

@@ -394,7 +394,7 @@ namespace MadaraMod
                 m.mainTexture = src ? (fire ? src : ChakraShell(src as Texture2D)) : Fx.Soft;
                 // Cull value 2 is CullMode.Back. Queue 2990 puts the shell after preMat at 2989
                 // and before the edge, rim and line passes at 2991 to 2993.
-                if (!fire) { m.SetInt("_Cull", 2); m.renderQueue = 2990; }
+                if (!fire) { m.SetInt("_Cull", (int)CullMode.Back); m.renderQueue = 2990; }
                 smr.sharedMaterial = m;
 
                 smr.shadowCastingMode = ShadowCastingMode.Off;
@@ -819,7 +819,7 @@ namespace MadaraMod
             // span. With DissolveTime 0.95, arms start at 0.285 and are gone by 0.6175. Other
             // regions start at 0.665 and still sit at about 0.14 when the phase ends.
             float span = alive ? DissolveTime : 0.35f;
-            float d2 = region == "sword" ? 0.0f : region == "wings" ? 0.10f : region == "head" ? 0.18f :
+            float delay = region == "sword" ? 0.0f : region == "wings" ? 0.10f : region == "head" ? 0.18f :
                        region == "arms" ? 0.30f : region == "torso" ? 0.42f : region == "cape" ? 0.50f : region == "legs" ? 0.55f : 0.70f;
             if (region == "rib")
             {
@@ -832,7 +832,7 @@ namespace MadaraMod
                 float se = Mathf.Clamp01((t1 - age) / (span * 0.3f));
                 return sk * se * 0.9f;
             }
-            float de = d2 * span;
+            float de = delay * span;
             return 1f - Mathf.Clamp01((age - de) / (span * 0.35f));
         }
 
@@ -1703,14 +1703,14 @@ namespace MadaraMod
                 if (rimMat)
                 {
                     var sub2 = Object.Instantiate(mesh); sub2.name = mesh.name + "_rim"; sub2.subMeshCount = 1; sub2.SetTriangles(keep2, 0);
-                    var go3 = new GameObject("Susanoo arms rim"); go3.transform.SetParent(src.transform.parent, false);
-                    go3.transform.localPosition = src.transform.localPosition; go3.transform.localRotation = src.transform.localRotation; go3.transform.localScale = src.transform.localScale;
-                    var r3 = go3.AddComponent<SkinnedMeshRenderer>();
-                    r3.bones = bones; r3.rootBone = src.rootBone; r3.sharedMesh = sub2; r3.quality = SkinQuality.Bone2;
-                    r3.localBounds = src.localBounds; r3.updateWhenOffscreen = src.updateWhenOffscreen;
-                    r3.shadowCastingMode = ShadowCastingMode.Off; r3.receiveShadows = false;
-                    r3.sharedMaterials = new Material[] { rimMat };
-                    rimArms = r3;
+                    var rimGo = new GameObject("Susanoo arms rim"); rimGo.transform.SetParent(src.transform.parent, false);
+                    rimGo.transform.localPosition = src.transform.localPosition; rimGo.transform.localRotation = src.transform.localRotation; rimGo.transform.localScale = src.transform.localScale;
+                    var rimSmr = rimGo.AddComponent<SkinnedMeshRenderer>();
+                    rimSmr.bones = bones; rimSmr.rootBone = src.rootBone; rimSmr.sharedMesh = sub2; rimSmr.quality = SkinQuality.Bone2;
+                    rimSmr.localBounds = src.localBounds; rimSmr.updateWhenOffscreen = src.updateWhenOffscreen;
+                    rimSmr.shadowCastingMode = ShadowCastingMode.Off; rimSmr.receiveShadows = false;
+                    rimSmr.sharedMaterials = new Material[] { rimMat };
+                    rimArms = rimSmr;
                 }
                 // These logs report how much of the mesh each hull kept, as a check on the
                 // bone-name filters.
@@ -2126,17 +2126,16 @@ namespace MadaraMod
         {
             // A spherical patch of radius 4.6 about a centre 2.4 behind Root's origin, so its
             // front surface sits about 2.2 ahead. The grid is 17 by 11 vertices over ±60°
-            // horizontally and ±45° vertically; the variable named H holds the horizontal span and
-            // W the vertical.
+            // horizontally and ±45° vertically.
             var go = new GameObject("Susanoo guard plate");
             go.transform.SetParent(parent, false);
             go.transform.localPosition = new Vector3(0, 3.1f, -2.4f);
-            float R = 4.6f, W = 45f, H = 60f;
+            float R = 4.6f, elMax = 45f, azMax = 60f;
             var v = new List<Vector3>(); var uv = new List<Vector2>(); var tri = new List<int>();
             for (int j = 0; j <= 10; j++) for (int i = 0; i <= 16; i++)
             {
-                float az = Mathf.Lerp(-H, H, i / 16f) * Mathf.Deg2Rad;
-                float el = Mathf.Lerp(-W, W, j / 10f) * Mathf.Deg2Rad;
+                float az = Mathf.Lerp(-azMax, azMax, i / 16f) * Mathf.Deg2Rad;
+                float el = Mathf.Lerp(-elMax, elMax, j / 10f) * Mathf.Deg2Rad;
                 v.Add(new Vector3(Mathf.Sin(az) * Mathf.Cos(el), Mathf.Sin(el), Mathf.Cos(az) * Mathf.Cos(el)) * R);
                 uv.Add(new Vector2(i / 16f, j / 10f));
             }
