@@ -218,13 +218,13 @@ public sealed class CleaverAftermath {
             if (mid.TryGetValue(key, out mi)) return mi;
             v.Add(((v[a] + v[b]) * 0.5f).normalized); return mid[key] = v.Count - 1;
         }
-        var t2 = new List<int>();
+        var tris = new List<int>();
         // Splits each of the 20 faces into four, giving 80 triangles over 12 corners plus 30 edge
         // midpoints.
         for (int i = 0; i < ico.Length; i += 3) {
             int a = ico[i], b = ico[i + 1], c = ico[i + 2];
             int ab = M(a, b), bc = M(b, c), ca = M(c, a);
-            t2.AddRange(new[] { a, ab, ca, b, bc, ab, c, ca, bc, ab, bc, ca });
+            tris.AddRange(new[] { a, ab, ca, b, bc, ab, c, ca, bc, ab, bc, ca });
         }
         // Jitters each radius into [0.78,1.08), which makes the lump irregular.
         for (int i = 0; i < v.Count; i++) v[i] *= 0.78f + 0.3f * R();
@@ -236,8 +236,8 @@ public sealed class CleaverAftermath {
         var fv = new List<Vector3>(); var fu = new List<Vector2>(); var ft = new List<int>();
         // Gives every triangle its own three vertices, so RecalculateNormals yields one normal per
         // face.
-        for (int i = 0; i < t2.Count; i += 3) {
-            var a = v[t2[i]]; var b = v[t2[i + 1]]; var c = v[t2[i + 2]];
+        for (int i = 0; i < tris.Count; i += 3) {
+            var a = v[tris[i]]; var b = v[tris[i + 1]]; var c = v[tris[i + 2]];
             var n = Vector3.Cross(b - a, c - a);
             Vector2 Uv(Vector3 p) { // planar projection along the face's dominant normal axis
                 var an = new Vector3(Mathf.Abs(n.x), Mathf.Abs(n.y), Mathf.Abs(n.z));
@@ -302,12 +302,12 @@ public sealed class CleaverAftermath {
         }
         var px = new Color[512 * 128];
         for (int yy = 0; yy < 512; yy++) {
-            // acrossU is the row's position down the run, v in [0,1).
-            float acrossU = yy / 512f;
+            // v is the row's position down the run, in [0,1).
+            float v = yy / 512f;
             // the cut WANDERS along the run — a dead-straight seam read as a wall on the ground
-            float kerf = 0.5f + (N1(kerfs, acrossU) - 0.5f) * 0.14f + (N1(farK, acrossU) - 0.5f) * 0.05f;
+            float kerf = 0.5f + (N1(kerfs, v) - 0.5f) * 0.14f + (N1(farK, v) - 0.5f) * 0.05f;
             // the core's half-width also wanders
-            float glow = 0.19f + (N1(farK, (acrossU + 0.37f) % 1f) - 0.5f) * 0.1f + (N1(rufK, acrossU) - 0.5f) * 0.045f;
+            float glow = 0.19f + (N1(farK, (v + 0.37f) % 1f) - 0.5f) * 0.1f + (N1(rufK, v) - 0.5f) * 0.045f;
             for (int xx = 0; xx < 128; xx++) {
                 float u = xx / 127f;
                 // side is the distance in u from this row's kerf centre. With glow=0.19 the core
@@ -315,7 +315,7 @@ public sealed class CleaverAftermath {
                 // fully transparent.
                 float side = Mathf.Abs(u - kerf);
                 // strata shading the bands
-                float strat = N2(u, acrossU);
+                float strat = N2(u, v);
                 Color c = new Color(0, 0, 0, 0);
                 if (side < glow * 0.6f) { // the dark core
                     float d = 0.1f + 0.04f * strat; c = new Color(d * 1.15f, d * 0.85f, d * 0.62f, 0.95f);
@@ -392,11 +392,11 @@ public sealed class CleaverAftermath {
             var r = go.AddComponent<MeshRenderer>(); r.sharedMaterial = i % 2 == 0 ? rockMat2 : rockMat; r.shadowCastingMode = ShadowCastingMode.On;
             // The box is 85% of the mesh bounds, so a resting rock sits a little into the ground.
             var box = go.AddComponent<BoxCollider>(); box.size = m.bounds.size * 0.85f; box.center = m.bounds.center;
-            var rb2 = go.AddComponent<Rigidbody>();
-            rb2.drag = 0.15f; rb2.angularDrag = 0.6f; rb2.interpolation = RigidbodyInterpolation.Interpolate;
-            rb2.collisionDetectionMode = CollisionDetectionMode.Discrete;
+            var rb = go.AddComponent<Rigidbody>();
+            rb.drag = 0.15f; rb.angularDrag = 0.6f; rb.interpolation = RigidbodyInterpolation.Interpolate;
+            rb.collisionDetectionMode = CollisionDetectionMode.Discrete;
             go.SetActive(false);
-            chunks.Add(new Chunk { t = go.transform, rb = rb2, r = r });
+            chunks.Add(new Chunk { t = go.transform, rb = rb, r = r });
         }
         Reset();
     }
@@ -492,11 +492,11 @@ public sealed class CleaverAftermath {
                 // oi is the inner column (1 or 3) and ci the edge column (0 or 4). The midpoint
                 // sits 0.42±0.15 of the way toward the edge.
                 int oi = s == 0 ? 1 : 3, ci = s == 0 ? 0 : 4;
-                var o = hits[oi].point; var ci2 = hits[ci].point;
+                var o = hits[oi].point; var edge = hits[ci].point;
                 float w = (Mathf.PerlinNoise(dpos * 0.31f, seed + s * 13f) - 0.5f) * 0.3f;
                 bBase.Add(o + hits[oi].normal * 0.05f);
-                bBase.Add(Vector3.Lerp(o, ci2, 0.42f + w));
-                bBase.Add(ci2 - hits[ci].normal * 0.15f);
+                bBase.Add(Vector3.Lerp(o, edge, 0.42f + w));
+                bBase.Add(edge - hits[ci].normal * 0.15f);
                 bN.Add(((hits[oi].normal + hits[ci].normal) * 0.5f).normalized);
             }
             // At dpos=impactD with noise 0.5, the height is 1.5*(0.55+0.45)*1.15 = 1.725 m; 70 m
@@ -517,8 +517,7 @@ public sealed class CleaverAftermath {
         ravine.enabled = true;
         BuildLip(bermMeshL, 0);
         BuildLip(bermMeshR, 1);
-        var ub = impactMat ? impactMat : rockMat; // the berms take this biome's exposed ground surface
-        bermL.sharedMaterial = bermR.sharedMaterial = ub;
+        bermL.sharedMaterial = bermR.sharedMaterial = impactMat ? impactMat : rockMat; // the berms take this biome's exposed ground surface
         bermL.enabled = bermR.enabled = true;
         for (int i = 0; i < CraterSlabs; i++) { // a jittered ring of slabs around the impact
             float ang = (i / (float)CraterSlabs + UnityEngine.Random.Range(-0.05f, 0.05f)) * Mathf.PI * 2f;
@@ -652,7 +651,7 @@ public sealed class CleaverAftermath {
             craterQ--;
             // Cracks are spaced 360/CraterCracks degrees apart from craterA0, each jittered by up
             // to 15 degrees.
-            float ang = (craterA0 + craterQ * 360f / (float)CraterCracks + UnityEngine.Random.Range(-15f, 15f)) * Mathf.Deg2Rad;
+            float ang = (craterA0 + craterQ * 360f / CraterCracks + UnityEngine.Random.Range(-15f, 15f)) * Mathf.Deg2Rad;
             var outw = new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang));
             // Passing impactD as d0 times the crack's alpha from the impact distance.
             BranchAt(impactAt + outw * 4f, outw, UnityEngine.Random.Range(9f, 16f), UnityEngine.Random.Range(2.6f, 3.8f), impactD);
@@ -843,8 +842,8 @@ public sealed class CleaverAftermath {
         // branch into downfield distance; at 60 degrees, 10 m along the branch counts as 5 m. A
         // branch aimed backward has its cosine clamped to 0, so all its rows share d0.
         float slope = Mathf.Acos(Mathf.Clamp(Vector3.Dot(dir, fwd), -1f, 1f));
-        // n is where this branch's vertices begin in bv; start_i counts the rows it has laid.
-        int start_i = 0, n = bv.Count;
+        // n is where this branch's vertices begin in bv; laid counts the rows laid so far.
+        int laid = 0, n = bv.Count;
         float prevY = float.NaN;
         // Rows every 1.5 m; k narrows the width from full at the start to a quarter at the end.
         for (float d = 0f; d <= len; d += 1.5f) {
@@ -869,15 +868,15 @@ public sealed class CleaverAftermath {
             }
             // Triangles are added only from the second row on, so they always reference rows that
             // are already laid.
-            if (start_i > 0) for (int i = 0; i < 2; i++) {
-                int al = n + (start_i - 1) * 3 + i, ar = n + start_i * 3 + i;
+            if (laid > 0) for (int i = 0; i < 2; i++) {
+                int al = n + (laid - 1) * 3 + i, ar = n + laid * 3 + i;
                 bt.AddRange(new[] { al, ar, al + 1, al + 1, ar, ar + 1 });
             }
-            start_i++;
+            laid++;
         }
         // With fewer than two rows no triangles were added, so trimming the appended vertices, UVs
         // and distances leaves bt consistent.
-        if (start_i < 2) { // fewer than two rows — drop it
+        if (laid < 2) { // fewer than two rows — drop it
             bv.RemoveRange(n, bv.Count - n); buv.RemoveRange(n, buv.Count - n); bd.RemoveRange(n, bd.Count - n);
             return;
         }

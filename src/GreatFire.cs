@@ -316,9 +316,9 @@ namespace MadaraMod
         {
             if (!holder)
             {
-                GameObject Q = new("MadaraGreatFirePool");
-                DontDestroyOnLoad(Q);
-                holder = Q.transform;
+                GameObject go = new("MadaraGreatFirePool");
+                DontDestroyOnLoad(go);
+                holder = go.transform;
             }
             return holder;
         }

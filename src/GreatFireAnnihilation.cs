@@ -18,7 +18,7 @@ namespace MadaraMod
         /// state.
         /// </summary>
         public const float Breath = 0.62f, Exhale = 1.25f, Recover = 0.35f;
-        ActionPlay a1, a2; bool released; Vector3 dir; CharVisual v;
+        ActionPlay breathAct, exhaleAct; bool released; Vector3 dir; CharVisual v;
         public override void OnEnter()
         {
             base.OnEnter();
@@ -29,8 +29,8 @@ namespace MadaraMod
             v = CharVisual.Find(characterBody);
             if (v)
             {
-                a1 = new ActionPlay { clip = "skl2s", startF = 0f, endF = 13f, duration = Breath, holdEnd = true };
-                v.PlayAction(a1);
+                breathAct = new ActionPlay { clip = "skl2s", startF = 0f, endF = 13f, duration = Breath, holdEnd = true };
+                v.PlayAction(breathAct);
                 if (v.Eyes) v.Eyes.Flash(0.5f, 0.8f);
             }
             Snd.Voice(characterBody, "Fire", 6f);
@@ -49,8 +49,8 @@ namespace MadaraMod
                 if (v)
                 {
                     // The exhale frames (13-40).
-                    a2 = new ActionPlay { clip = "skl2s", startF = 13f, endF = 40f, duration = 1.6f };
-                    v.PlayAction(a2);
+                    exhaleAct = new ActionPlay { clip = "skl2s", startF = 13f, endF = 40f, duration = 1.6f };
+                    v.PlayAction(exhaleAct);
                 }
                 // Without a visual, the fire starts 0.5m above the body's core position.
                 Vector3 mouth = v ? v.Mouth() : characterBody.corePosition + Vector3.up * 0.5f;
@@ -64,10 +64,10 @@ namespace MadaraMod
         {
             if (v)
             {
-                // a1 is ended only while it is still the current action, because a2 replaces it
-                // once the exhale starts.
-                if (a1 != null && v.Action == a1) v.EndAction(a1);
-                if (a2 != null) v.EndAction(a2);
+                // breathAct is ended only while it is still the current action, because exhaleAct
+                // replaces it once the exhale starts.
+                if (breathAct != null && v.Action == breathAct) v.EndAction(breathAct);
+                if (exhaleAct != null) v.EndAction(exhaleAct);
             }
             base.OnExit();
         }

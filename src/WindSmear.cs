@@ -121,14 +121,12 @@ namespace MadaraMod
             c = (p ? p.position : transform.position) + Vector3.up * height;
             if (vertical)
             {
-                var q = Quaternion.AngleAxis(tilt, f);
-                U = q * Vector3.up;
+                U = Quaternion.AngleAxis(tilt, f) * Vector3.up;
                 W = f;
                 return;
             }
-            var tq = Quaternion.AngleAxis(tilt, f);
             U = f;
-            W = tq * r;
+            W = Quaternion.AngleAxis(tilt, f) * r;
         }
 
         bool Tip(out Vector3 t)
@@ -186,9 +184,9 @@ namespace MadaraMod
                 {
                     // DeltaAngle unwraps the jump at ±180°, so head keeps accumulating past a full
                     // turn.
-                    float dt = Mathf.DeltaAngle(lastRaw, ang);
+                    float delta = Mathf.DeltaAngle(lastRaw, ang);
                     lastRaw = ang;
-                    float nh = head + dt;
+                    float nh = head + delta;
                     // Direction is only locked after the tip moves more than 8° from where
                     // tracking began; until then head follows freely.
                     if (dir == 0f && Mathf.Abs(nh - origin) > 8f) dir = Mathf.Sign(nh - origin);
@@ -238,9 +236,9 @@ namespace MadaraMod
             if (hist.Count < 2 || dir == 0f) return;
             // The arc spans from the angle one life earlier to the latest angle plus Ahead; arcs
             // under 3° are skipped.
-            float head = Mathf.Min(now, lastSample);
-            float a1 = AngleAt(head) + dir * Ahead;
-            float a0 = AngleAt(head - life);
+            float sampled = Mathf.Min(now, lastSample);
+            float a1 = AngleAt(sampled) + dir * Ahead;
+            float a0 = AngleAt(sampled - life);
             float span = Mathf.Abs(a1 - a0);
             if (span < 3f) return;
             float noFresh = now - lastSample;
@@ -413,13 +411,13 @@ namespace MadaraMod
             if (born < 0f) born = Time.time + delay;
             float t = (Time.time - born) / life;
             if (t >= 1f) { Destroy(gameObject); return; }
-            var mr2 = GetComponent<Renderer>();
+            var mr = GetComponent<Renderer>();
             if (t < 0f)
             {
-                if (mr2) mr2.enabled = false;
+                if (mr) mr.enabled = false;
                 return;
             }
-            if (mr2) mr2.enabled = true;
+            if (mr) mr.enabled = true;
             // Ease-out: half of life gives 75% of the scale growth.
             float e = 1f - (1f - t) * (1f - t);
             transform.localScale = Vector3.one * Mathf.Lerp(s0, s1, e);
