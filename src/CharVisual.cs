@@ -262,8 +262,8 @@ public sealed class CharVisual : MonoBehaviour {
         v.Eyes.visual = v;
         if (!display) model.AddComponent<SusanooVisual>().madara = v;
 
-        var smart = model.GetComponent<CharacterModel>();
-        if (smart) {
+        var cm = model.GetComponent<CharacterModel>();
+        if (cm) {
             // Every rig renderer becomes a shadow-casting base renderer; the kama renderer, if its
             // holder already has one, is added with overlays ignored.
             var infos = new List<CharacterModel.RendererInfo>();
@@ -284,7 +284,7 @@ public sealed class CharVisual : MonoBehaviour {
                     ignoreOverlays = true,
                 });
             }
-            smart.baseRendererInfos = infos.ToArray();
+            cm.baseRendererInfos = infos.ToArray();
             SkinDef[] skins;
             // A display built before any non-display model has no shared skins, so it makes its
             // own set and does not store it.
@@ -693,17 +693,17 @@ public sealed class CharVisual : MonoBehaviour {
         if (w) {
             wallRot = Quaternion.LookRotation(wall.ViewTravel, wall.ViewNormal);
             Vector3 n = wall.ViewNormal;
-            Vector3 eyes = body.corePosition;
+            Vector3 core = body.corePosition;
             // Perpendicular distance of the body core from the wall plane through the contact
             // point.
-            float dryPerp = Vector3.Dot(eyes - wall.ViewContact, n);
+            float dryPerp = Vector3.Dot(core - wall.ViewContact, n);
             // Eased at rate 20 per second: at 60 fps each frame closes 1 - e^(-1/3), about 28% of
             // the gap.
             wallDist = wallDistKnown ? Mathf.Lerp(wallDist, dryPerp, 1f - Mathf.Exp(-Time.deltaTime * 20f)) : dryPerp;
             wallDistKnown = true;
             // Drops the core onto the wall plane along the normal using the smoothed distance,
             // then lifts it 0.06 off the surface.
-            wallPos = eyes - n * wallDist + n * 0.06f;
+            wallPos = core - n * wallDist + n * 0.06f;
         } else wallDistKnown = false;
         // On a wall the model's up follows the wall normal and it faces the travel direction;
         // otherwise it takes the body's facing plus yawNow.
@@ -947,8 +947,7 @@ public sealed class CharVisual : MonoBehaviour {
             foreach (var r in Rig.GetComponentsInChildren<Renderer>(true))
                 if (r.name.Contains("bigfan")) { fanRend = r; break; }
             if (!fanRend) return;
-            Material orig = fanRend.sharedMaterial;
-            fanMat = new Material(orig);
+            fanMat = new Material(fanRend.sharedMaterial);
             fanRend.sharedMaterial = fanMat;
             if (!cmodel) cmodel = GetComponent<CharacterModel>();
             if (cmodel && cmodel.baseRendererInfos != null)
@@ -1014,7 +1013,7 @@ public sealed class CharVisual : MonoBehaviour {
     /// <summary>
     /// Seconds the fan takes to return to the back, taken from the last action.
     /// </summary>
-    float returnBlend = 0.15f;
+    float returnBlend = FanReturn;
     float twistNow;
     public float SmashExitAt = -9f;
     /// <summary>

@@ -362,7 +362,7 @@ namespace MadaraMod
             {
                 // The bone is searched by name every frame. If it isn't found, the flash stays at
                 // the mouth.
-                var bone = FindDeep(v.Rig, "3mdr00t0 bigfan01_bone02");
+                var bone = FindDeep(v.Rig, CharVisual.Prefix + "bigfan01_bone02");
                 if (bone) pos = bone.position;
             }
             transform.position = pos;

@@ -118,15 +118,15 @@ namespace MadaraMod
 
             // The main character's meshes (all but the fan) go under "Skin0";
             // every alternate skin's meshes go under its own hidden "SkinN" child.
-            bool hasEyes = role == "Madara";
-            Transform eyesRig = null;
+            bool hasSkins = role == "Madara";
+            Transform skin0 = null;
             // Index 0 is the base model's own meshes; alternate skins are appended with their
             // SkinRig index.
             var skins = new List<(int index, MeshData[] m)> { (0, data.meshes) };
-            if (hasEyes)
+            if (hasSkins)
             {
-                eyesRig = new GameObject("Skin0").transform;
-                eyesRig.SetParent(root.transform, false);
+                skin0 = new GameObject("Skin0").transform;
+                skin0.SetParent(root.transform, false);
                 // Starts at 1 because index 0 is the base. Entries with an empty name or no loaded
                 // model are skipped, so that skin gets no child object.
                 for (int k = 1; k < CharVisual.SkinRig.Length; k++)
@@ -143,9 +143,9 @@ namespace MadaraMod
                 Transform parent = root.transform;
                 // Meshes named "bigfan" stay directly under root, so toggling skin children never
                 // hides them.
-                if (hasEyes && skin.index == 0 && !m.name.Contains("bigfan"))
-                    parent = eyesRig;
-                else if (hasEyes && skin.index > 0)
+                if (hasSkins && skin.index == 0 && !m.name.Contains("bigfan"))
+                    parent = skin0;
+                else if (hasSkins && skin.index > 0)
                 {
                     // Reuses the child made by an earlier mesh of the same skin. A new child
                     // starts inactive.
