@@ -280,16 +280,16 @@ namespace MadaraMod
             applied = f;
             Plugin.Log.LogInfo("MADARA_FORM " + f + " remaining=" + Remaining.ToString("0.0"));
             // The activating slot came back full from the override swap; restore the cooldown it had when we ducked in.
-            GenericSkill util = Slot(5);
+            GenericSkill susSlot = Slot(5);
             // Example: with a 30 s interval and activation 12 s ago, the slot returns empty with
             // 12 s on its stopwatch and 18 s to go. The clamp keeps the stopwatch 0.05 s short of
             // the interval, so the slot doesn't refill at once when the form outlasted the
             // interval.
-            if (f == Form.Normal && util && activatedAt > -1f)
+            if (f == Form.Normal && susSlot && activatedAt > -1f)
             {
-                util.stock = 0;
-                util.rechargeStopwatch = Mathf.Clamp(ServerNow - activatedAt, 0f,
-                    Mathf.Max(0f, util.finalRechargeInterval - 0.05f));
+                susSlot.stock = 0;
+                susSlot.rechargeStopwatch = Mathf.Clamp(ServerNow - activatedAt, 0f,
+                    Mathf.Max(0f, susSlot.finalRechargeInterval - 0.05f));
             }
             // The camera and the consumed-skill icon follow the newly applied form, and the guard
             // window is dropped on leaving the form.
@@ -389,7 +389,7 @@ namespace MadaraMod
             get
             {
                 var nm = NetworkManager.singleton as NetworkManagerSystem;
-                return nm != null ? (float)nm.serverFixedTime : Time.fixedTime;
+                return nm != null ? nm.serverFixedTime : Time.fixedTime;
             }
         }
         /// <summary>
@@ -748,11 +748,11 @@ namespace MadaraMod
             if (CurrentForm == Form.Susanoo)
             {
                 // The activating skill stays spent while Susanoo is out and comes back as it ends.
-                GenericSkill util = Slot(5);
+                GenericSkill susSlot = Slot(5);
                 // Holds the activating slot empty, with its stopwatch set so the time left to
                 // recharge equals Remaining. With a 30 s interval and 10 s left, the stopwatch is
                 // 20. When Remaining exceeds the interval, the stopwatch stays at 0.
-                if (util) { util.stock = 0; util.rechargeStopwatch = Mathf.Max(0f, util.finalRechargeInterval - Remaining); }
+                if (susSlot) { susSlot.stock = 0; susSlot.rechargeStopwatch = Mathf.Max(0f, susSlot.finalRechargeInterval - Remaining); }
 
                 // Scale to the space above us. Ray samples are taken every 0.2s, and the collapse is
                 // snapped-down/eased-up, so close quarters settle over a few samples.
@@ -974,8 +974,7 @@ namespace MadaraMod
             if (Util.HasEffectiveAuthority(gameObject) && body.skillLocator && body.skillLocator.utility)
             {
                 var gs = body.skillLocator.utility;
-                float interval = gs.finalRechargeInterval;
-                gs.RunRecharge(interval * Tuning.PerfectRefund.Value);
+                gs.RunRecharge(gs.finalRechargeInterval * Tuning.PerfectRefund.Value);
             }
         }
 

@@ -154,10 +154,10 @@ namespace MadaraMod
             // The third argument false means the lobby display prefab is not registered for
             // networking.
             Display = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay"), "MadaraDisplay", false);
-            var dmBoss = Display.GetComponentInChildren<CharacterModel>(true);
+            var dmModel = Display.GetComponentInChildren<CharacterModel>(true);
             // Falls back to the display root when no CharacterModel is found, including inactive
             // children.
-            CharVisual.Build(dmBoss ? dmBoss.gameObject : Display, true);
+            CharVisual.Build(dmModel ? dmModel.gameObject : Display, true);
             // Disables every Animator and clears its controller, so no inherited animation drives
             // the display.
             foreach (var dmAn in Display.GetComponentsInChildren<Animator>(true)) { dmAn.enabled = false; dmAn.runtimeAnimatorController = null; }
