@@ -183,8 +183,7 @@ namespace MadaraMod
             sheet = Obj(waveRoot, "shock sheet", sheetMat, out sheetMesh);
             // The pillar comes from Fx.Quad rather than Obj, so it gets its own material copy here
             // and starts hidden; Impact turns it on.
-            var pq = Fx.Quad(fxRoot, null, "impact pillar");
-            pillar = pq.GetComponent<MeshRenderer>();
+            pillar = Fx.Quad(fxRoot, null, "impact pillar").GetComponent<MeshRenderer>();
             pillar.sharedMaterial = new Material(pillarMat); pillar.enabled = false;
             dust = Fx.Particles(fxRoot, dustMat, new Color(.66f, .6f, .54f, .6f), 11f, 1.6f, 9f, 420);
             // Random start rotation of 0 to 2π radians, with a small negative gravity so the dust
@@ -395,15 +394,15 @@ namespace MadaraMod
             }
             // Cross(up, fwd) is the horizontal direction across the cut; with fwd = (0,0,1) it is
             // (1,0,0).
-            var solid = Vector3.Cross(Vector3.up, fwd);
+            var side = Vector3.Cross(Vector3.up, fwd);
             // Three strips share the same points; the lifts of 0.12, 0.3 and 0.35 stack the trench
             // under the glow and the glow under the core.
-            Strip(trenchMesh, TrenchW, solid, .12f);
-            Strip(glowMesh, GlowW, solid, .3f);
-            Strip(coreMesh, CoreW, solid, .35f);
+            Strip(trenchMesh, TrenchW, side, .12f);
+            Strip(glowMesh, GlowW, side, .3f);
+            Strip(coreMesh, CoreW, side, .35f);
             glow.enabled = core.enabled = !OnlySplit;
             trench.enabled = false;
-            BuildSplit(ground, fwd, solid);
+            BuildSplit(ground, fwd, side);
             split.enabled = curtain.enabled = true;
             // In split-only mode nothing past this point runs: no wave, light, flash, bursts,
             // pillar, debris, dust or shake.
@@ -502,7 +501,7 @@ namespace MadaraMod
                     var c = new Color(1, 1, 1, a); scols.Add(c); scols.Add(c); scols.Add(c); // sheet tint
                     // The curtain also fades linearly from the start, from 1 at t = 0 to 0 at t =
                     // SplitHold + SplitFade.
-                    var kurt = new Color(1, 1, 1, a * Mathf.Clamp01(1f - t / (SplitHold + SplitFade))); ccols.Add(kurt); ccols.Add(kurt); // curtain tint
+                    var ct = new Color(1, 1, 1, a * Mathf.Clamp01(1f - t / (SplitHold + SplitFade))); ccols.Add(ct); ccols.Add(ct); // curtain tint
                 }
                 splitMesh.SetColors(scols);
                 curtainMesh.SetColors(ccols);

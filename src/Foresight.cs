@@ -125,15 +125,15 @@ namespace MadaraMod
                 // small on screen.
                 eyeTex.mipMapBias = -0.7f;
                 var p = new Color[256 * 256];
-                var brackets = new Vector2[3];
+                var marks = new Vector2[3];
                 for (int i = 0; i < 3; i++)
                 {
                     // Three marks spaced 120 degrees apart, turned by 0.5 rad, on radius 0.5,
                     // which sits on the iris's dark band.
                     float a = i * 2f * Mathf.PI / 3f + 0.5f;
-                    brackets[i] = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 0.5f;
+                    marks[i] = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 0.5f;
                 }
-                Color clearr = new Color(0.02f, 0f, 0f, 1f);
+                Color black = new Color(0.02f, 0f, 0f, 1f);
                 for (int y = 0; y < 256; y++) for (int x = 0; x < 256; x++)
                 {
                     // Maps pixel 0..255 to -1..1; x=255 gives 1 and the centre lies between pixels
@@ -141,7 +141,7 @@ namespace MadaraMod
                     Vector2 q = new Vector2(x / 255f * 2f - 1f, y / 255f * 2f - 1f);
                     float r = q.magnitude;
                     Color c;
-                    if (r < 0.18f) c = clearr;
+                    if (r < 0.18f) c = black;
                     else if (r < 0.80f)
                     {
                         // t runs from 0 at the inner edge to 1 at the outer edge; squaring it
@@ -151,21 +151,21 @@ namespace MadaraMod
                         c.a = 1f;   // the iris is opaque
                         if (Mathf.Abs(r - 0.50f) < 0.03f) c = new Color(0.12f, 0f, 0f, 1f);   // ring between the hook and the pupil
                     }
-                    else if (r < 0.95f) c = clearr;
-                    else c = new Color(clearr.r, clearr.g, clearr.b, Mathf.Clamp01(1f - (r - 0.95f) / 0.04f));
+                    else if (r < 0.95f) c = black;
+                    else c = new Color(black.r, black.g, black.b, Mathf.Clamp01(1f - (r - 0.95f) / 0.04f));
                     // Marks are painted after the rings so they override them. Each mark is a dark
                     // disc of radius 0.14 and a trail of 8 shrinking dots that step back 0.085 rad
                     // and out 0.012 each; the dot radius goes from about 0.116 at k=1 to about
                     // 0.014 at k=8.
-                    foreach (var b in brackets)
+                    foreach (var b in marks)
                     {
-                        if ((q - b).magnitude < 0.14f) { c = clearr; continue; }
+                        if ((q - b).magnitude < 0.14f) { c = black; continue; }
                         float baseA = Mathf.Atan2(b.y, b.x);
                         for (int k = 1; k <= 8; k++)
                         {
                             float a = baseA - k * 0.085f;
                             var tp = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * (0.5f + k * 0.012f);
-                            if ((q - tp).magnitude < 0.13f * (1f - k / 9f)) { c = clearr; break; }
+                            if ((q - tp).magnitude < 0.13f * (1f - k / 9f)) { c = black; break; }
                         }
                     }
                     // Row-major, with y=0 as the bottom row, matching the order SetPixels reads.

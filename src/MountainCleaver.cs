@@ -286,7 +286,7 @@ namespace MadaraMod
             var body = characterBody;
             // The model origin, Back behind the ground point; victims are measured from it in
             // rot's frame.
-            var box = ground - fwd * back;
+            var origin = ground - fwd * back;
             // The query box spans W across, from 40 below the ground point up to H, and from 8
             // behind it to L ahead.
             Combat.Box(body, ground + fwd * (L * 0.5f - 4f) + Vector3.up * (H - 40f) * 0.5f,
@@ -309,16 +309,16 @@ namespace MadaraMod
                 var hc = kv.Key; var hb = kv.Value;
                 if (done.Contains(hc)) continue;
                 var pw = hb.collider ? hb.collider.bounds.center : hb.transform.position;
-                var L2 = inv * (pw - box);
+                var lp = inv * (pw - origin);
                 // Rejects victims outside the half width, or more than 2 units behind the model
                 // origin.
-                if (Mathf.Abs(L2.x) > W * 0.5f || L2.z < -2f) continue;
+                if (Mathf.Abs(lp.x) > W * 0.5f || lp.z < -2f) continue;
                 string kind = null; float fr = 0;
                 if (inCut && or1 > or0)                                               // sweep the blade quad between consecutive sub-frame poses
                 {
                     // The blade test works in the forward/up plane only; sideways position was
                     // settled by the width check.
-                    var yz = new Vector2(L2.z, L2.y);
+                    var yz = new Vector2(lp.z, lp.y);
                     BladeYZ(or0, out var w1, out var t1);
                     for (int s = 1; s <= steps && kind == null; s++)
                     {
@@ -333,10 +333,10 @@ namespace MadaraMod
                 }
                 // Only the tick that crosses ImpactTime, for anything in the box up to the impact
                 // reach plus Margin.
-                if (kind == null && hitImpact && L2.z <= impactZ + Margin) { kind = "impact"; fr = CleaverTimeline.ImpactF; }
+                if (kind == null && hitImpact && lp.z <= impactZ + Margin) { kind = "impact"; fr = CleaverTimeline.ImpactF; }
                 // Later ticks take any victim not yet hit whose distance ahead of the ground point
                 // is within the front, capped at L.
-                if (kind == null && afterImpact && !hitImpact && L2.z - back <= Mathf.Min(L, waveZ)) { kind = "wave"; fr = CleaverTimeline.ImpactF; }
+                if (kind == null && afterImpact && !hitImpact && lp.z - back <= Mathf.Min(L, waveZ)) { kind = "wave"; fr = CleaverTimeline.ImpactF; }
                 if (kind == null) continue;
                 // Marked done before dealing, so later ticks skip the victim although its damage
                 // is still queued.
@@ -344,11 +344,11 @@ namespace MadaraMod
                 pending.Add(new Pending { h = hb, kind = kind, frame = fr, age = a1 });
                 // Traced only: the victim's angle in the forward/up plane, seen from 3.4·S above
                 // the model origin.
-                float aipk = Mathf.Atan2(L2.z, L2.y - 3.4f * S) * Mathf.Rad2Deg;
+                float phi = Mathf.Atan2(lp.z, lp.y - 3.4f * S) * Mathf.Rad2Deg;
                 Combat.Trace?.Invoke("CLEAVER_HIT kind=" + kind +
                     " victim=" + (hc.body ? hc.body.name : hc.name) + " age=" + a1.ToString("0.000") + " frame=" + fr.ToString("0.00") +
-                    " fwd=" + (L2.z - back).ToString("0.0") + " side=" + L2.x.ToString("0.0") + " up=" + (pw.y - ground.y).ToString("0.0") +
-                    " phi=" + aipk.ToString("0"));
+                    " fwd=" + (lp.z - back).ToString("0.0") + " side=" + lp.x.ToString("0.0") + " up=" + (pw.y - ground.y).ToString("0.0") +
+                    " phi=" + phi.ToString("0"));
             }
         }
 

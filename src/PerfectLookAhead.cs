@@ -113,12 +113,12 @@ namespace MadaraMod
 					if (dur > 0f && age > dur * 0.8f) continue;
 					// The facing test needs the flat dot product of the enemy's forward and the
 					// direction to the point to reach MeleeFacing; 0.35 is about 70°.
-					Vector3 fwd2 = e.characterDirection ? e.characterDirection.forward : e.transform.forward;
-					fwd2.y = 0f;
+					Vector3 facing = e.characterDirection ? e.characterDirection.forward : e.transform.forward;
+					facing.y = 0f;
 					Vector3 to = off;
 					to.y = 0f;
 					// впритык (~0,2 м) направление не проверяется.
-					if (fwd2.sqrMagnitude > 0.0001f && to.sqrMagnitude > 0.04f && Vector3.Dot(fwd2.normalized, to.normalized) < MeleeFacing) continue;
+					if (facing.sqrMagnitude > 0.0001f && to.sqrMagnitude > 0.04f && Vector3.Dot(facing.normalized, to.normalized) < MeleeFacing) continue;
 					type = "melee";
 					source = e.gameObject;
 					return true;

@@ -133,7 +133,7 @@ namespace MadaraMod
             {
                 // impactD is the frame-26 blade tip's forward distance from ground. For example,
                 // t0.z = 5 with S = 8 gives 5 * 8 - 6 = 34.
-                Vector3 hf; CleaverTimeline.Blade(26f, out hf, out var t0); impactD = t0.z * S - Back;
+                CleaverTimeline.Blade(CleaverTimeline.ImpactF, out _, out var t0); impactD = t0.z * S - Back;
             }
             fxRoot.gameObject.SetActive(true); fx.Reset();
             if (giant.Slash != null) giant.Slash.Clear();
@@ -332,7 +332,7 @@ namespace MadaraMod
                         // Takes 29 samples over frames 24.2 to 26. Each tip is extended by
                         // EdgeExtend, and the inner point lies SlashInner (62%) of the way from
                         // hilt to tip.
-                        CleaverTimeline.Blade(Mathf.Lerp(24.2f, 26.0f, i / (float)28), out var a, out var b); b += (b - a) * MountainCleaver.EdgeExtend; Vector3 inner = Vector3.Lerp(a, b, SlashInner);
+                        CleaverTimeline.Blade(Mathf.Lerp(24.2f, 26.0f, i / 28f), out var a, out var b); b += (b - a) * MountainCleaver.EdgeExtend; Vector3 inner = Vector3.Lerp(a, b, SlashInner);
                         slice.Add(new[] { anchor + rot * (inner * S), anchor + rot * (b * S) });
                     }
                     // The point passed to Combat.Ground is impactD along forward from ground,

@@ -87,8 +87,7 @@ namespace MadaraMod
             Vector3 a, b, h;
             Sample(clip, frame, out h, out a);
             Sample(clip, frame + 1f, out h, out b);
-            h = b - a;
-            return h.magnitude * 30f; // per second at 30 fps
+            return (b - a).magnitude * 30f; // per second at 30 fps
         }
 
     }
@@ -119,13 +118,13 @@ namespace MadaraMod
         /// One cut sample in world space: a is the inner edge, b the outer edge, t the Time.time it
         /// was taken.
         /// </summary>
-        private struct S
+        private struct Sample
         {
             public Vector3 a;
             public Vector3 b;
             public float t;
         }
-        private readonly List<S> samples = new List<S>();
+        private readonly List<Sample> samples = new List<Sample>();
         private readonly List<Vector3> v = new List<Vector3>();
         private readonly List<Color> c = new List<Color>();
         private readonly List<Vector2> uv = new List<Vector2>();
@@ -164,7 +163,7 @@ namespace MadaraMod
         /// </summary>
         public void Push(Vector3 inner, Vector3 outer, float t)
         {
-            samples.Add(new S { a = inner, b = outer, t = t });
+            samples.Add(new Sample { a = inner, b = outer, t = t });
         }
 
         public void Update(bool on, Vector3 inner, Vector3 outer, ParticleSystem wisps, float scale)
@@ -175,7 +174,7 @@ namespace MadaraMod
                 // A gap over 0.12 s since the last sample starts a fresh trail, so a new swing
                 // doesn't bridge to the old one.
                 if (samples.Count > 0 && now - samples[samples.Count - 1].t > 0.12f) samples.Clear();
-                samples.Add(new S { a = inner, b = outer, t = now });
+                samples.Add(new Sample { a = inner, b = outer, t = now });
                 if (wisps)
                 {
                     // At 40 per second and 60 fps each frame adds about 0.67, so one wisp comes
@@ -204,13 +203,13 @@ namespace MadaraMod
 
             v.Clear(); c.Clear(); uv.Clear(); tri.Clear();
             if (samples.Count < 2) { mesh.Clear(); return; }
-            float age = samples[samples.Count - 1].t;
+            float newest = samples[samples.Count - 1].t;
             // While on, the trail is fully bright. Once off, the whole ribbon fades over Life from
             // its newest sample: 0.11 s after it, with Life 0.22, global is 0.5.
-            float global = on ? 1f : Mathf.Clamp01(1f - (now - age) / Life);
+            float global = on ? 1f : Mathf.Clamp01(1f - (now - newest) / Life);
             for (int i = 0; i < samples.Count; i++)
             {
-                S s = samples[i];
+                Sample s = samples[i];
                 float k = Mathf.Clamp01((now - s.t) / Life);      // 0 new → 1 old
                 // grip is 1 for a brand-new sample and 0 once k reaches 1/6, about 0.037 s with
                 // Life 0.22.
