@@ -537,9 +537,9 @@ namespace MadaraMod
         public static void GroundPuff(UnityEngine.Vector3 g, UnityEngine.Vector3 n, UnityEngine.Vector3 along, float scale)
         {
             Warm();
-            Color canon = WindFx.DustTint(); canon.a = DustAlpha * 0.8f;
+            Color tint = WindFx.DustTint(); tint.a = DustAlpha * 0.8f;
             E(dust, g + n * 0.3f, (n * UnityEngine.Random.Range(0.6f, 1.4f) + along * UnityEngine.Random.Range(1f, 2.5f)) * scale,
-              UnityEngine.Random.Range(1.2f, 2f) * scale, UnityEngine.Random.Range(0.6f, 0.9f), canon);
+              UnityEngine.Random.Range(1.2f, 2f) * scale, UnityEngine.Random.Range(0.6f, 0.9f), tint);
             E(hot, g + n * 0.4f, (n * 1.2f + along * 1.5f + Random.insideUnitSphere) * scale,
               Random.Range(0.5f, 0.8f) * scale, Random.Range(0.3f, 0.45f), new Color(HotC.r, HotC.g, HotC.b, HotAlpha * 0.6f));
         }

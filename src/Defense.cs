@@ -35,7 +35,7 @@ namespace MadaraMod
                         MadaraController mc = self.body ? self.body.GetComponent<MadaraController>() : null;
                         if (mc && self.alive && Hostile(self.body, hit))
                         {
-                            // R5: absorb active → store and discard, no HP, no intercept/guard FX.
+                            // Absorb active → store and discard, no HP, no intercept/guard FX.
                             if (mc.Countering) { hit.rejected = true; mc.ServerAbsorb(hit.damage, hit.position, hit.attacker); return; }
                             // Perfect-dodge window: the hit is intercepted instead of landing.
                             if (mc.InPerfectWindow) { hit.rejected = true; mc.ServerPerfectDodge(hit.position, hit.attacker, AttackKind.Classify(hit, self.body), "intercept"); return; }

@@ -125,7 +125,7 @@ public sealed class MagatamaShot : MonoBehaviour {
     float dist=step.magnitude;
     if (Time.time-born>life || !owner) { Explode(from); return; }
     // Sphere swept forward along the step — the body is large, so point overlaps miss passes it skims
-    int n=Physics.SphereCastNonAlloc(from,0.9f*Sus.Scale(owner),step/Mathf.Max(1e-4f,dist),hits,dist,(int)(LayerIndex.world.mask|LayerIndex.entityPrecise.mask),QueryTriggerInteraction.Collide);
+    int n=Physics.SphereCastNonAlloc(from,0.9f*Sus.Scale(owner),step/Mathf.Max(1e-4f,dist),hits,dist,LayerIndex.world.mask|LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide);
     float best=float.MaxValue; Vector3 at=default;
     for (int i=0;i<n;i++) { var h=hits[i]; if (!h.collider||h.distance>=best) continue;
       var hb=h.collider.GetComponent<HurtBox>();

@@ -37,10 +37,10 @@ namespace MadaraMod
             if (weapon && weapon.state is GunbaiCombo) weapon.SetNextStateToMain();
 
             // Compute in WORLD space: angle between facing and dash direction.
-            var v2 = CharVisual.Find(characterBody);
-            if (v2)
+            var vis = CharVisual.Find(characterBody);
+            if (vis)
             {
-                DashTrail.Dash(v2, 0.33f);
+                DashTrail.Dash(vis, 0.33f);
                 // This is the signed yaw from facing to the dash direction. With no
                 // characterDirection the facing falls back to dir, which gives 0. For example, a
                 // dash straight right gives 90 and the side clip is turned 90 degrees, while past
@@ -57,7 +57,7 @@ namespace MadaraMod
                     endF = acClip == "dsb0" ? 16 : 11,
                     duration = 0.38f, yaw = yaw,
                 };
-                v2.PlayAction(act);
+                vis.PlayAction(act);
             }
 
             // press-window test at capture

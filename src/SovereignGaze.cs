@@ -27,7 +27,7 @@ namespace MadaraMod
         public override void OnEnter()
         {
             base.OnEnter();
-            var ray = GetAimRay(); dir = ray.direction;
+            dir = GetAimRay().direction;
             if (characterDirection) characterDirection.forward = Aim.Flat(dir);
             characterBody.SetAimTimer(1.5f);
             StartAimMode(1.2f);

@@ -135,11 +135,11 @@ namespace MadaraMod
             base.FixedUpdate();
             if (!base.isAuthority || !base.characterMotor) return;
 
-            // f follows time linearly up to 0.85, then eases out over the last 15%; num 0.925
+            // f follows time linearly up to 0.85, then eases out over the last 15%; t 0.925
             // gives 0.85 + 0.75 × 0.15 = 0.9625.
-            float num = Mathf.Clamp01(base.fixedAge / Whip.Time_);
+            float t = Mathf.Clamp01(base.fixedAge / Whip.Time_);
             // прогресс дуги с замедлением в конце
-            float f = num < 0.85f ? num : (0.85f + (1f - Mathf.Pow(1f - (num - 0.85f) / 0.15f, 2f)) * 0.15f);
+            float f = t < 0.85f ? t : (0.85f + (1f - Mathf.Pow(1f - (t - 0.85f) / 0.15f, 2f)) * 0.15f);
             CamFollow(f);   // камера ведёт взгляд на всём ходу
             Vector3 c = Center();
             Vector3 d = c - this.center0; // сдвиг врага с начала хода

@@ -401,16 +401,16 @@ namespace MadaraMod {
             // A half sweep starts 85° to one side, so the extra 90° roll puts its start 5° off the
             // reference.
             float sweep = full ? 330 : 170, startYaw = full ? 0 : -85;
-            var verts = Helix(sweep, full ? 0.5f : 0.25f, 0.55f, 0.35f, true); // fatter in middle, points at both ends
+            var mesh = Helix(sweep, full ? 0.5f : 0.25f, 0.55f, 0.35f, true); // fatter in middle, points at both ends
             var spin = face * Quaternion.AngleAxis(90 + startYaw, Vector3.forward);
             // The main ribbon grows from scale 2 to 3.2 while spinning; a full sweep spins twice
             // as fast as a half sweep.
-            Ribbon(center - Vector3.up * 0.2f, spin, verts, full ? 0.38f : 0.3f, full ? 0.36f : 0.42f, 2f, 3.2f, full ? -520 : -260, Vector3.zero)
+            Ribbon(center - Vector3.up * 0.2f, spin, mesh, full ? 0.38f : 0.3f, full ? 0.36f : 0.42f, 2f, 3.2f, full ? -520 : -260, Vector3.zero)
                 .Reveal(full ? 0.14f : 0.1f);
             // Full sweeps add a second, dimmer ribbon 0.7 units higher, rotated 140° from the
             // first.
             if (full)
-                Ribbon(center + Vector3.up * 0.5f, spin * Quaternion.AngleAxis(140f, Vector3.forward), verts, 0.36f, 0.24f, 1.6f, 2.8f, -600f, Vector3.zero)
+                Ribbon(center + Vector3.up * 0.5f, spin * Quaternion.AngleAxis(140f, Vector3.forward), mesh, 0.36f, 0.24f, 1.6f, 2.8f, -600f, Vector3.zero)
                     .Reveal(0.14f);
             // The streak object carries its own SweepStreaks settings and is destroyed after 0.8
             // seconds.
